@@ -1,0 +1,36 @@
+using System.Windows.Forms;
+using NetPE.Core;
+using NetPE.Core.Pe;
+using NetPE;
+
+namespace NetPE.TreeNodes
+{
+    public class VirtualSpaceNode : BaseNode
+    {
+        private NetPE.Core.Pe.VirtualStream str;
+
+        /// <summary>
+        /// Image index 3 marks the virtual-memory entry in the tree's image list.
+        /// </summary>
+        public VirtualSpaceNode(VirtualStream str) : base(str)
+        {
+            this.str = str;
+            Text = "Virtual Space";
+			ImageIndex = SelectedImageIndex = 3;
+		}
+		public override object Data
+		{
+			get
+			{
+				return str;
+			}
+		}
+		/// <summary>
+		/// The memory image is shown in a hex editor over the stream.
+		/// </summary>
+		public override BaseEditor GetEditorControl()
+		{
+			return new StreamHexEditor();
+		}
+	}
+}
