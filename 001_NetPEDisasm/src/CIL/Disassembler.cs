@@ -99,7 +99,9 @@ namespace NetPE.Disasm.CIL
                             labels[i] = relOffset + br.ReadUInt32();
                         }
                         // The targets are kept aside as offsets until every instruction exists.
+                        // Meanwhile an array of the same length lets ComputeOffset measure it.
                         switchLabelRefs[inst] = labels;
+                        inst.Operand = new Operand(new Instruction[cases]);
                         break;
                     }
                     case OperandType.InlineTok:
@@ -159,8 +161,8 @@ namespace NetPE.Disasm.CIL
                         break;
                     }
                 }
-                // Branch and switch instructions have no operand yet. A target offset that matches
-                // no instruction start leaves the branch without one.
+                // Branch instructions have no operand yet. A target offset that matches no
+                // instruction start leaves the branch without one.
                 insts.Add(inst);
              }
              foreach (Instruction i in insts)
@@ -189,8 +191,7 @@ namespace NetPE.Disasm.CIL
                          swLabelInsts[index] = j;
                      }
                  }
-                 // This must run after the loop above. ComputeOffset reads earlier switch
-                 // operands, so each of them must be resolved before offsets past it are computed.
+                 // The resolved array has the placeholder's length, so offsets stay the same.
                  i.Operand = new Operand(swLabelInsts);
              }
              return insts;

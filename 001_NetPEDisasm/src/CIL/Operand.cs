@@ -35,7 +35,7 @@ namespace NetPE.Disasm.CIL
                 System.Text.StringBuilder s = new System.Text.StringBuilder();
                 foreach (Instruction i in val as Instruction[])
                 {
-                    s.Append(i.GetOffsetString());
+                    s.Append(i.GetOffsetString()).Append(", ");
                 }
                 return s.ToString().Substring(0, s.Length - 2);
             }

@@ -1,0 +1,56 @@
+namespace NetPE.Core.Metadata
+{
+    /// <summary>
+    /// The kind of a metadata token: the table number that sits in the token's high byte, the user
+    /// string and name heaps, or Empty for a bare heap index.
+    /// </summary>
+    public enum MetadataTokenType
+    {
+        Module = 0x00,
+        TypeRef = 0x01,
+        TypeDef = 0x02,
+        FieldPtr = 0x03,
+        Field = 0x04,
+        MethodPtr = 0x05,
+        Method = 0x06,
+        ParamPtr = 0x07,
+        Param = 0x08,
+        InterfaceImpl = 0x09,
+        MemberRef = 0x0A,
+        Constant = 0x0B,
+        CustomAttribute = 0x0C,
+        FieldMarshal = 0x0D,
+        Permission = 0x0E,
+        ClassLayout = 0x0F,
+        FieldLayout = 0x10,
+        Signature = 0x11,
+        EventMap = 0x12,
+        EventPtr = 0x13,
+        Event = 0x14,
+        PropertyMap = 0x15,
+        PropertyPtr = 0x16,
+        Property = 0x17,
+        MethodSemantics = 0x18,
+        MethodImpl = 0x19,
+        ModuleRef = 0x1A,
+        TypeSpec = 0x1B,
+        ImplMap = 0x1C,
+        FieldRVA = 0x1D,
+        Assembly = 0x20,
+        AssemblyProcessor = 0x21,
+        AssemblyOS = 0x22,
+        AssemblyRef = 0x23,
+        AssemblyRefProcessor = 0x24,
+        AssemblyRefOS = 0x25,
+        File = 0x26,
+        ExportedType = 0x27,
+        ManifestResource = 0x28,
+        NestedClass = 0x29,
+        GenericParam = 0x2A,
+        MethodSpec = 0x2B,
+        GenericParamConstraint = 0x2C,
+        String = 0x70,
+        Name = 0x71,
+        Empty = 0xFF
+    }
+}
