@@ -1,0 +1,55 @@
+using NetPE.Core.Pe;
+
+namespace NetPE.Core.DataDirectories
+{
+    /// <summary>
+    /// The contents of one data directory. Load reads the directory at its entry's address and
+    /// the data that it points at; Save writes them back where they were read from.
+    /// </summary>
+    public abstract class DataDirectory
+    {
+        private DataDirectoryEntry entry;
+
+        protected DataDirectory(DataDirectoryEntry entry)
+        {
+            this.entry = entry;
+        }
+
+        public DataDirectoryType Type
+        {
+            get { return entry.Type; }
+        }
+
+        protected DataDirectoryEntry Entry
+        {
+            get { return entry; }
+        }
+
+        public void Load(VirtualReader r)
+        {
+            r.BaseStream.Position = entry.Address;
+            Read(r);
+            entry.TotalSize = GetTotalSize();
+        }
+
+        public void Save(VirtualWriter w)
+        {
+            w.BaseStream.Position = entry.Address;
+            Write(w);
+        }
+
+        protected abstract void Read(VirtualReader r);
+
+        protected abstract void Write(VirtualWriter w);
+
+        /// <summary>
+        /// The bytes of the directory and of all the data it points at.
+        /// </summary>
+        public abstract uint GetTotalSize();
+
+        /// <summary>
+        /// The bytes of the directory table alone: what the entry's Size covers.
+        /// </summary>
+        public abstract uint GetDirectorySize();
+    }
+}

@@ -1,0 +1,169 @@
+using System;
+using System.IO;
+using NetPE.Core.Pe;
+
+namespace NetPE.Core
+{
+    /// <summary>
+    /// A PE image or COFF object file read from disk. Save writes the headers and the sections
+    /// back over the bytes that were read, then whatever followed the last section.
+    /// </summary>
+    public class PeFile
+    {
+        private PeFileType type;
+        private byte[] image;
+        private uint peOffset;
+        private uint dataEnd;
+        private byte[] overlay;
+        private DOSHeader dos;
+        private PEHeader pe = new PEHeader();
+        private OptionalHeader opt;
+        private SectionHeaders sects;
+
+        /// <summary>
+        /// Reads the file; one that is neither an image nor a COFF object file throws
+        /// BadImageFormatException.
+        /// </summary>
+        public PeFile(string path)
+        {
+            image = File.ReadAllBytes(path);
+            BinaryReader r = new BinaryReader(new MemoryStream(image));
+            try
+            {
+                if (image.Length >= 0x40 && BitConverter.ToUInt16(image, 0) == 0x5A4D)
+                {
+                    type = PeFileType.Type1;
+                    dos = new DOSHeader();
+                    dos.Read(r);
+                    if (dos.e_lfanew > image.Length - 4 || BitConverter.ToUInt32(image, (int)dos.e_lfanew) != 0x4550)
+                        throw new BadImageFormatException("The file has an MS-DOS header but no PE signature.");
+                    peOffset = dos.e_lfanew + 4;
+                }
+                else
+                    type = PeFileType.Type2;
+                r.BaseStream.Position = peOffset;
+                pe.Read(r);
+                if (type == PeFileType.Type2 && (pe.Machine == MachineType.Unknown || !Enum.IsDefined(typeof(MachineType), pe.Machine)))
+                    throw new BadImageFormatException("The file is neither a PE image nor a COFF object file.");
+                if (type == PeFileType.Type1)
+                {
+                    opt = new OptionalHeader(this);
+                    opt.Read(r);
+                }
+                r.BaseStream.Position = peOffset + 20 + pe.SizeOfOptionalHeader;
+                sects = new SectionHeaders(this);
+                for (int i = 0; i < pe.NumberOfSections; i++)
+                {
+                    Section s = new Section(sects);
+                    s.Read(r);
+                    sects.Add(s);
+                }
+                dataEnd = Math.Max((uint)r.BaseStream.Position, HeaderSize);
+                foreach (Section s in sects)
+                    if (s.PointerToRawData != 0)
+                    {
+                        byte[] d = new byte[s.SizeOfRawData];
+                        Array.Copy(image, s.PointerToRawData, d, 0, d.Length);
+                        s.Data = d;
+                        dataEnd = Math.Max(dataEnd, s.PointerToRawData + s.SizeOfRawData);
+                    }
+            }
+            catch (EndOfStreamException e)
+            {
+                throw new BadImageFormatException("The file ends inside its headers.", e);
+            }
+            catch (ArgumentException e)
+            {
+                throw new BadImageFormatException("A section lies outside the file.", e);
+            }
+            overlay = new byte[image.Length - dataEnd];
+            Array.Copy(image, dataEnd, overlay, 0, overlay.Length);
+        }
+
+        public PeFileType Type
+        {
+            get { return type; }
+        }
+
+        public DOSHeader DOSHeader
+        {
+            get { return dos; }
+        }
+
+        public PEHeader PEHeader
+        {
+            get { return pe; }
+        }
+
+        public OptionalHeader OptionalHeader
+        {
+            get { return opt; }
+        }
+
+        public SectionHeaders SectionHeaders
+        {
+            get { return sects; }
+        }
+
+        /// <summary>
+        /// The bytes as read; the headers part of the virtual space reads and writes them.
+        /// </summary>
+        internal byte[] Image
+        {
+            get { return image; }
+        }
+
+        /// <summary>
+        /// The size of the headers as mapped in memory; an object file maps none.
+        /// </summary>
+        internal uint HeaderSize
+        {
+            get { return opt == null ? 0 : Math.Min(opt.WindowsSpecificFields.SizeOfHeaders, (uint)image.Length); }
+        }
+
+        internal uint FileAlignment
+        {
+            get { return opt == null ? 1 : opt.WindowsSpecificFields.FileAlignment; }
+        }
+
+        internal static uint Align(uint value, uint alignment)
+        {
+            return alignment == 0 ? value : (value + alignment - 1) / alignment * alignment;
+        }
+
+        public void Save(string path)
+        {
+            MemoryStream ms = new MemoryStream();
+            ms.Write(image, 0, (int)dataEnd);
+            BinaryWriter w = new BinaryWriter(ms);
+            pe.NumberOfSections = (ushort)sects.Count;
+            if (dos != null)
+            {
+                ms.Position = 0;
+                dos.Write(w);
+                ms.Position = peOffset - 4;
+                w.Write(0x4550u);
+            }
+            ms.Position = peOffset;
+            pe.Write(w);
+            if (opt != null)
+                opt.Write(w);
+            ms.Position = peOffset + 20 + pe.SizeOfOptionalHeader;
+            foreach (Section s in sects)
+                s.Write(w);
+            uint end = Math.Max((uint)ms.Position, HeaderSize);
+            foreach (Section s in sects)
+                if (s.PointerToRawData != 0)
+                {
+                    ms.Position = s.PointerToRawData;
+                    w.Write(s.Data, 0, (int)Math.Min(s.Data.Length, s.SizeOfRawData));
+                    w.Write(new byte[s.SizeOfRawData - Math.Min(s.Data.Length, s.SizeOfRawData)]);
+                    end = Math.Max(end, s.PointerToRawData + s.SizeOfRawData);
+                }
+            ms.SetLength(end);
+            ms.Position = end;
+            w.Write(overlay);
+            File.WriteAllBytes(path, ms.ToArray());
+        }
+    }
+}
