@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using NetPE.Core.DataDirectories;
 using NetPE.Core.Pe;
 
 namespace NetPE.Core
@@ -19,6 +20,8 @@ namespace NetPE.Core
         private PEHeader pe = new PEHeader();
         private OptionalHeader opt;
         private SectionHeaders sects;
+        private CertificateDirectory certs;
+        private bool certsLoaded;
 
         /// <summary>
         /// Reads the file; one that is neither an image nor a COFF object file throws
@@ -76,7 +79,22 @@ namespace NetPE.Core
             {
                 throw new BadImageFormatException("A section lies outside the file.", e);
             }
-            overlay = new byte[image.Length - dataEnd];
+            uint overlayEnd = (uint)image.Length;
+            DataDirectoryEntry ce = opt == null ? null : opt.DataDirectories[DataDirectoryType.Certificate];
+            if (ce != null)
+            {
+                certs = new CertificateDirectory(ce);
+                // A table after the sections is kept apart from the rest of the overlay, so that
+                // it is written back after it whatever its new size.
+                if (ce.Address >= dataEnd && ce.Size != 0 && ce.Address + (ulong)ce.Size <= (ulong)image.Length)
+                {
+                    r.BaseStream.Position = ce.Address;
+                    certs.ReadFrom(r);
+                    certsLoaded = true;
+                    overlayEnd = ce.Address;
+                }
+            }
+            overlay = new byte[overlayEnd - dataEnd];
             Array.Copy(image, dataEnd, overlay, 0, overlay.Length);
         }
 
@@ -108,6 +126,15 @@ namespace NetPE.Core
         /// <summary>
         /// The bytes as read; the headers part of the virtual space reads and writes them.
         /// </summary>
+        /// <summary>
+        /// The attribute certificate table, read from its file offset; null when the image has no
+        /// certificate entry.
+        /// </summary>
+        public CertificateDirectory Certificates
+        {
+            get { return certs; }
+        }
+
         internal byte[] Image
         {
             get { return image; }
@@ -136,6 +163,26 @@ namespace NetPE.Core
             MemoryStream ms = new MemoryStream();
             ms.Write(image, 0, (int)dataEnd);
             BinaryWriter w = new BinaryWriter(ms);
+            uint end = Math.Max(peOffset + 20 + pe.SizeOfOptionalHeader + (uint)sects.Count * 40, HeaderSize);
+            foreach (Section s in sects)
+                if (s.PointerToRawData != 0)
+                {
+                    ms.Position = s.PointerToRawData;
+                    w.Write(s.Data, 0, (int)Math.Min(s.Data.Length, s.SizeOfRawData));
+                    w.Write(new byte[s.SizeOfRawData - Math.Min(s.Data.Length, s.SizeOfRawData)]);
+                    end = Math.Max(end, s.PointerToRawData + s.SizeOfRawData);
+                }
+            ms.SetLength(end);
+            ms.Position = end;
+            w.Write(overlay);
+            if (certs != null && (certsLoaded || certs.Count > 0))
+            {
+                DataDirectoryEntry ce = opt.DataDirectories[DataDirectoryType.Certificate];
+                ce.Address = (Rva)(certs.Count == 0 ? 0 : (uint)ms.Position);
+                ce.Size = certs.GetTotalSize();
+                certs.WriteTo(w);
+            }
+
             pe.NumberOfSections = (ushort)sects.Count;
             if (dos != null)
             {
@@ -151,18 +198,6 @@ namespace NetPE.Core
             ms.Position = peOffset + 20 + pe.SizeOfOptionalHeader;
             foreach (Section s in sects)
                 s.Write(w);
-            uint end = Math.Max((uint)ms.Position, HeaderSize);
-            foreach (Section s in sects)
-                if (s.PointerToRawData != 0)
-                {
-                    ms.Position = s.PointerToRawData;
-                    w.Write(s.Data, 0, (int)Math.Min(s.Data.Length, s.SizeOfRawData));
-                    w.Write(new byte[s.SizeOfRawData - Math.Min(s.Data.Length, s.SizeOfRawData)]);
-                    end = Math.Max(end, s.PointerToRawData + s.SizeOfRawData);
-                }
-            ms.SetLength(end);
-            ms.Position = end;
-            w.Write(overlay);
             File.WriteAllBytes(path, ms.ToArray());
         }
     }

@@ -48,6 +48,24 @@ namespace NetPE.Core.DataDirectories
                 throw new InvalidOperationException("The " + type + " directory lies outside the image.");
             switch (type)
             {
+                case DataDirectoryType.ExportTable:
+                    component = new ExportDirectory(this);
+                    break;
+                case DataDirectoryType.ImportTable:
+                    component = new ImportDirectory(this);
+                    break;
+                case DataDirectoryType.Resource:
+                    component = new ResourceDirectory(this);
+                    break;
+                case DataDirectoryType.BaseReloc:
+                    component = new RelocationDirectory(this);
+                    break;
+                case DataDirectoryType.DebugData:
+                    component = new DebugDirectory(this);
+                    break;
+                case DataDirectoryType.TLSTable:
+                    component = new TLSDirectory(this);
+                    break;
                 default:
                     throw new NotSupportedException("No class reads the " + type + " directory.");
             }
