@@ -66,6 +66,9 @@ namespace NetPE.Core.DataDirectories
                 case DataDirectoryType.TLSTable:
                     component = new TLSDirectory(this);
                     break;
+                case DataDirectoryType.CLRRuntimeHeader:
+                    component = new CLRDirectory(this);
+                    break;
                 default:
                     throw new NotSupportedException("No class reads the " + type + " directory.");
             }
