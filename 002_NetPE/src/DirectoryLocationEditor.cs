@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Drawing;
 using System.Globalization;
 using NetPE.Core;
-using NetPE.Properties;
 using System.IO;
 using NetPE.Core.Pe;
 using NetPE.Core.DataDirectories;

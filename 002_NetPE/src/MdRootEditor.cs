@@ -40,6 +40,7 @@ namespace NetPE
             //
             // can.Panel1
             //
+            can.Panel1.BackColor = System.Drawing.Color.Black;
             can.Panel1.Controls.Add(str);
             //
             // can.Panel2
@@ -63,9 +64,6 @@ namespace NetPE
 
         protected override void RefreshData()
         {
-            // Clearing the editor's own controls detaches the split container as well, and
-            // RefreshData does not add it back.
-            Controls.Clear();
             can.Panel1.Controls.Clear();
             can.Panel2.Controls.Clear();
 
@@ -76,6 +74,7 @@ namespace NetPE
             // The stream list moves from the upper panel to the lower one, so the upper panel can
             // hold the property grid.
             can.Panel2.Controls.Add(str);
+            str.Object = Object;
             can.SplitterDistance = 150;
         }
 
@@ -135,12 +134,14 @@ namespace NetPE
             }
 
             /// <summary>
-            /// Each new row appends an empty stream that points back to this root; no tree node is
-            /// added for it.
+            /// Each new row appends an empty stream that points back to this root, and a tree node
+            /// for it.
             /// </summary>
             private void viewNewRowNeeded(object sender, DataGridViewRowEventArgs e)
             {
-                (Object as MetadataRoot).Add(new MetadataStream(Object as MetadataRoot));
+                MetadataStream s = new MetadataStream(Object as MetadataRoot);
+                (Object as MetadataRoot).Add(s);
+                n.Nodes.Add(new MdStreamNode(s));
             }
 
             void viewRowPostPaint(object sender, DataGridViewRowPostPaintEventArgs e)

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using NetPE.Core;
 using NetPE.Core.Pe;
 using NetPE.Dialogs;
-using NetPE.Properties;
 
 namespace NetPE
 {

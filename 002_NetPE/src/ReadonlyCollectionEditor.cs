@@ -35,7 +35,7 @@ namespace NetPE
         #region Code
 
         private SplitContainer can;
-        private ListBox sects;
+        protected ListBox sects;
         private PropertyEditor prop;
         private void InitializeComponent()
         {
@@ -106,8 +106,8 @@ namespace NetPE
                 collection = coll;
             }
             /// <summary>
-            /// Every change is made on the wrapped list first and then on the binding list, so both
-            /// keep the same items in the same order.
+            /// BindingList works on the wrapped list itself, so an insert or a removal is made
+            /// there once, by the base.
             /// </summary>
             protected override void ClearItems()
             {
@@ -117,13 +117,11 @@ namespace NetPE
 
             protected override void InsertItem(int index, TMember item)
             {
-                collection.Insert(index, item);
                 base.InsertItem(index, item);
             }
 
             protected override void RemoveItem(int index)
             {
-                collection.RemoveAt(index);
                 base.RemoveItem(index);
             }
 

@@ -72,7 +72,7 @@ namespace NetPE.Dialogs
 				"ModuleRef",
 				"NestedClass",
 				"Param",
-				"ParamPt",
+				"ParamPtr",
 				"Property",
 				"PropertyMap",
 				"PropertyPtr",

@@ -2,7 +2,6 @@ using System;
 
 using NetPE.Core.DataDirectories;
 using NetPE.Core.Pe;
-using NetPE.Core.Pe.OptionalHeader;
 using NetPE.Dialogs;
 
 namespace NetPE.TreeNodes

@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using NetPE.Core;
+using NetPE.Core.DataDirectories;
+using NetPE.Core.Metadata;
+using NetPE.Core.Metadata.Heaps;
+using NetPE.Core.Metadata.Tables;
+using NetPE.Core.Pe;
+using NetPE.TreeNodes;
+using Xunit;
+
+namespace NetPE.Tests
+{
+    public class UiTests
+    {
+        // Loads every directory that has a class, as the user does with each entry's Load button.
+        static void LoadAll(Main m, TreeNode file)
+        {
+            foreach (DirectoryNode d in Ui.Node(file.Nodes, "Data Directories").Nodes)
+            {
+                DataDirectoryEntry e = (DataDirectoryEntry)d.Data;
+                if (e.Address != 0 && e.Type != DataDirectoryType.IAT && e.Type != DataDirectoryType.Exception)
+                    Ui.Click(Ui.Select(m, d), "Load");
+            }
+        }
+
+        static IEnumerable<TreeNode> All(TreeNodeCollection nodes)
+        {
+            foreach (TreeNode n in nodes)
+            {
+                yield return n;
+                foreach (TreeNode c in All(n.Nodes))
+                    yield return c;
+            }
+        }
+
+        // Every text that an editor shows: its controls, list items and tree nodes.
+        static List<string> Texts(Control c)
+        {
+            List<string> ret = new List<string> { c.Text };
+            ListBox lb = c as ListBox;
+            if (lb != null)
+                ret.AddRange(lb.Items.Cast<object>().Select(i => lb.GetItemText(i)));
+            if (c is TreeView)
+                ret.AddRange(All(((TreeView)c).Nodes).Select(n => n.Text));
+            if (c is DataGridView)
+                ret.AddRange(((DataGridView)c).Rows.Cast<DataGridViewRow>().SelectMany(r => r.Cells.Cast<DataGridViewCell>()).Select(x => "" + x.Value));
+            foreach (Control k in c.Controls)
+                ret.AddRange(Texts(k));
+            return ret;
+        }
+
+        static TextBox Field(Control ed, string property)
+        {
+            return Ui.Find<TextBox>(ed, t => t.Tag is PropertyInfo && ((PropertyInfo)t.Tag).Name == property);
+        }
+
+        static void Enter(TextBox t, string text)
+        {
+            t.Text = text;
+            Ui.Raise(t, "OnLostFocus", EventArgs.Empty);
+        }
+
+        [Fact]
+        public void EveryNodeShowsItsEditorWithTheFilesValues()
+        {
+            Ui.Run(delegate
+            {
+                Main m = Ui.Open(Files.Managed, Files.Data("native32.dll"), Files.Data("native32-signed.dll"));
+                foreach (TreeNode f in m.tree.Nodes)
+                    LoadAll(m, f);
+                Dictionary<string, string> shown = new Dictionary<string, string>
+                {
+                    { "DOS Header", "5a4d" }, { "PE Header", "0003" }, { "Standard Fields Header", "010b" },
+                    { "Windows Specific Fields Header", "00000200" }, { "Sections", ".text" }, { "CLR Directory", "00000048" },
+                    { "Import Directory", "mscoree.dll" }, { "Resource Directory", "16" }, { "Metadata", "#Blob" },
+                    { "Tables", "TypeDef" }, { "Tables Header", "02" }, { "Export Directory", "native32.dll" },
+                    { "TLS Directory", "0000000061e8a000" }, { "Certificate Directory", "PkcsSignedData" }, { "Debug Directory", "List`1" }
+                };
+                List<string> seen = new List<string>();
+                foreach (TreeNode n in All(m.tree.Nodes).ToList())
+                {
+                    BaseEditor ed = Ui.Select(m, n);
+                    object data = ((BaseNode)n).Data;
+                    Assert.True(ed is HexEditor ? ((HexEditor)ed).Object == data : ed.Object == data, n.Text);
+                    if (shown.ContainsKey(n.Text) && Texts(ed).Contains(shown[n.Text]))
+                        seen.Add(n.Text);
+                }
+                Assert.Equal(shown.Keys.OrderBy(k => k), seen.Distinct().OrderBy(k => k));
+                Assert.IsType<StreamHexEditor>(Ui.Select(m, Ui.Node(m.tree.Nodes, "Virtual Space")));
+                Assert.IsType<CollectionEditor<CLRData>>(Ui.Select(m, Ui.Node(m.tree.Nodes, "CLR Datas")));
+            });
+        }
+
+        [Fact]
+        public void EditsMadeInTheEditorsReachTheSavedFile()
+        {
+            Ui.Run(delegate
+            {
+                Main m = Ui.Open(Files.Data("native32.dll"));
+                LoadAll(m, m.tree.Nodes[0]);
+
+                TextBox pts = Field(Ui.Select(m, Ui.Node(m.tree.Nodes, "PE Header")), "PointerToSymbolTable");
+                Enter(pts, "1234");
+                Enter(pts, "123456789");                                 // too long: reverts
+                Assert.Equal("00001234", pts.Text);
+
+                ListBox sects = Ui.Find<ListBox>(Ui.Select(m, Ui.Node(m.tree.Nodes, "Sections")), l => true);
+                Ui.Menu(sects, "Add");
+
+                Enter(Field(Ui.Select(m, Ui.Node(m.tree.Nodes, "TLS Directory")), "SizeOfZeroFill"), "40");
+                Ui.Click(Ui.Select(m, Ui.Node(m.tree.Nodes, "TLSTable")), "Save");
+
+                StreamHexEditor hex = (StreamHexEditor)Ui.Select(m, Ui.Node(m.tree.Nodes, "Virtual Space"));
+                VScrollBar vs = (VScrollBar)hex.Controls[0];
+                Ui.Modal(() => Ui.Menu(hex, "Goto"), Ui.Type("3004"));
+                Assert.Equal(0x300, vs.Value);
+                Ui.Raise(hex, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 70 + 4 * 20 + 2, 7, 0));
+                Ui.Raise(hex, "OnKeyPress", new KeyPressEventArgs('a'));
+                Ui.Raise(hex, "OnKeyPress", new KeyPressEventArgs('B'));
+                Ui.Modal(() => Ui.Menu(hex, "Find"), Ui.Type("zz"), Ui.Answer(DialogResult.OK), Ui.Type("6E 61 74 69 76 65 33 32"));
+                Assert.Equal(0x704, vs.Value);                           // "native32" at 7046
+                Ui.Modal(() => Ui.Menu(hex, "Resize"), Ui.Type("c100"));
+
+                string dst = Files.Temp();
+                m.SaveFile(dst);
+
+                PeFile g = new PeFile(dst);
+                Assert.Equal(0x1234u, g.PEHeader.PointerToSymbolTable);
+                Assert.Equal("newSect", g.SectionHeaders[10].Name);
+                Assert.Equal(0xAB, g.SectionHeaders[1].Data[4]);
+                Assert.Equal(0x1100u, g.SectionHeaders[9].VirtualSize);
+                Assert.Equal(0x40u, DirectoryTests.Load<TLSDirectory>(g, DataDirectoryType.TLSTable).SizeOfZeroFill);
+            });
+        }
+
+        [Fact]
+        public void DialogsAndListEditorsOpenedFromTheEditors()
+        {
+            Ui.Run(delegate
+            {
+                Main m = Ui.Open(Files.Managed);
+                LoadAll(m, m.tree.Nodes[0]);
+                PeFile f = (PeFile)((BaseNode)m.tree.Nodes[0]).Data;
+
+                BaseEditor pe = Ui.Select(m, Ui.Node(m.tree.Nodes, "PE Header"));
+                Ui.Modal(() => Ui.Click(pe, "MachineType"), d =>
+                {
+                    Ui.Find<ListBox>(d, l => true).SelectedItem = "Amd64";
+                    Ui.Click(d, "OK");
+                });
+                Assert.Equal(MachineType.Amd64, f.PEHeader.Machine);
+
+                Section text = f.SectionHeaders[0];
+                BaseEditor se = Ui.Select(m, Ui.Node(m.tree.Nodes, "Sections"));
+                Ui.Find<ListBox>(se, l => true).SelectedIndex = 1;
+                Ui.Find<ListBox>(se, l => true).SelectedIndex = 0;
+                Ui.Modal(() => Ui.Click(se, "Byte[]"), d =>
+                {
+                    HexEditor h = Ui.Find<HexEditor>(d, x => true);
+                    Ui.Raise(h, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 72, 7, 0));
+                    Ui.Raise(h, "OnKeyPress", new KeyPressEventArgs('7'));
+                    Ui.Menu(h, "Resize");
+                }, Ui.Type("10"), d => d.Close());
+                Assert.Equal(16, text.Data.Length);
+                Assert.Equal(0x7, text.Data[0] >> 4);
+
+                RelocationDirectory rel = (RelocationDirectory)Ui.Node(m.tree.Nodes, "Relocation Directory").Data;
+                ListBox blocks = Ui.Find<ListBox>(Ui.Select(m, Ui.Node(m.tree.Nodes, "Relocation Directory")), l => true);
+                Ui.Menu(blocks, "Add");
+                Assert.Equal(2, rel.Count);
+                blocks.SelectedIndex = 0;
+                Ui.Menu(blocks, "Delete");
+                Assert.Equal(0u, (uint)rel.Single().PageRva);
+
+                BaseEditor dbg = Ui.Select(m, Ui.Node(m.tree.Nodes, "Debug Directory"));
+                CollectionEditor<DebugDirectory.DebugEntry> entries = null;
+                Ui.Modal(() => Ui.Click(dbg, "List`1"), d =>
+                {
+                    entries = Ui.Find<CollectionEditor<DebugDirectory.DebugEntry>>(d, x => true);
+                    d.Close();
+                });
+                Assert.Same(((DebugDirectory)dbg.Object).Entries, entries.Object);
+
+                MdTablesEditor tables = (MdTablesEditor)Ui.Select(m, Ui.Node(m.tree.Nodes, "Tables"));
+                TablesHeap heap = (TablesHeap)tables.Object;
+                tables.treeView1.SelectedNode = tables.treeView1.Nodes.Cast<TreeNode>().First(n => n.Text == "TypeDef");
+                Assert.Equal(heap[TableType.TypeDef].Rows.Count, tables.grid.RowCount);
+                Assert.Equal("TypeName", tables.grid.Columns[1].HeaderText);
+                Ui.Modal(() => Ui.Menu(tables.treeView1, "New Table..."), d =>
+                {
+                    Ui.Find<ComboBox>(d, c => true).SelectedItem = "ParamPtr";
+                    Ui.Click(d, "OK");
+                });
+                Assert.NotNull(heap[TableType.ParamPtr]);
+                Assert.Same(heap[TableType.ParamPtr], tables.treeView1.Nodes.Cast<TreeNode>().Last().Tag);
+
+                BaseNode md = Ui.Node(m.tree.Nodes, "Metadata");
+                DataGridView streams = Ui.Find<DataGridView>(Ui.Select(m, md), g => true);
+                Ui.Raise(streams, "OnNewRowNeeded", new DataGridViewRowEventArgs(streams.Rows[5]));
+                Assert.Equal(6, ((MetadataRoot)md.Data).Count);
+                Ui.Raise(streams, "OnCellValuePushed", new DataGridViewCellValueEventArgs(0, 5) { Value = "#Extra" });
+                Assert.Equal("#Extra", md.Nodes[5].Text);
+            });
+        }
+    }
+}
