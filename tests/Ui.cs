@@ -39,19 +39,23 @@ namespace NetPE.Tests
                     ready.WaitOne();
                 }
             Exception failure = null;
-            invoker.Invoke((Action)delegate
+            // One test at a time: another's body would otherwise run inside this one's dialogs.
+            lock (invoker)
             {
-                try
+                invoker.Invoke((Action)delegate
                 {
-                    body();
-                }
-                catch (Exception e)
-                {
-                    failure = e;
-                }
-                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
-                    f.Close();
-            });
+                    try
+                    {
+                        body();
+                    }
+                    catch (Exception e)
+                    {
+                        failure = e;
+                    }
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                        f.Close();
+                });
+            }
             if (failure != null)
                 ExceptionDispatchInfo.Capture(failure).Throw();
         }
@@ -139,7 +143,7 @@ namespace NetPE.Tests
                         catch (Exception e)
                         {
                             failure = e;
-                            f.Close();
+                            f.DialogResult = DialogResult.Cancel;
                         }
                     });
                 }

@@ -163,10 +163,14 @@ namespace NetPE.Tests
                     HexEditor h = Ui.Find<HexEditor>(d, x => true);
                     Ui.Raise(h, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 72, 7, 0));
                     Ui.Raise(h, "OnKeyPress", new KeyPressEventArgs('7'));
-                    Ui.Menu(h, "Resize");
-                }, Ui.Type("10"), d => d.Close());
-                Assert.Equal(16, text.Data.Length);
+                    d.DialogResult = DialogResult.OK;
+                });
                 Assert.Equal(0x7, text.Data[0] >> 4);
+                HexEditor hex = new HexEditor();
+                hex.Object = text.Data;
+                Ui.Modal(() => Ui.Menu(hex, "Resize"), Ui.Type("10"));
+                Assert.Equal(16, ((byte[])hex.Object).Length);
+                Assert.Equal(text.Data[15], ((byte[])hex.Object)[15]);
 
                 RelocationDirectory rel = (RelocationDirectory)Ui.Node(m.tree.Nodes, "Relocation Directory").Data;
                 ListBox blocks = Ui.Find<ListBox>(Ui.Select(m, Ui.Node(m.tree.Nodes, "Relocation Directory")), l => true);
@@ -181,7 +185,7 @@ namespace NetPE.Tests
                 Ui.Modal(() => Ui.Click(dbg, "List`1"), d =>
                 {
                     entries = Ui.Find<CollectionEditor<DebugDirectory.DebugEntry>>(d, x => true);
-                    d.Close();
+                    d.DialogResult = DialogResult.Cancel;
                 });
                 Assert.Same(((DebugDirectory)dbg.Object).Entries, entries.Object);
 

@@ -52,6 +52,9 @@ namespace NetPE
             this.Controls.Add(vs = new VScrollBar());
             vs.Scroll += new ScrollEventHandler(Scrolling);
             this.DoubleBuffered = true;
+            // The width that OnResize pins, so that a host that docks the editor lays it out at
+            // that width too instead of resizing it back and forth.
+            this.MinimumSize = this.MaximumSize = new Size(575, 0);
             this.Font = new System.Drawing.Font(System.Drawing.FontFamily.GenericMonospace, 8f);
             this.SetStyle(ControlStyles.Selectable, true);
 

@@ -38,10 +38,7 @@ namespace NetPE.Dialogs
         private void OkClick(object sender, EventArgs e)
         {
             if (Accept(text.Text.Replace(" ", "")))
-            {
                 DialogResult = DialogResult.OK;
-                Close();
-            }
             else
                 MessageBox.Show("Not a valid hex value!");
         }
