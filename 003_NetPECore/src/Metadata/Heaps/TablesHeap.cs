@@ -19,6 +19,7 @@ namespace NetPE.Core.Metadata.Heaps
         private byte majorVersion, minorVersion, heapSizes, reserved2;
         private ulong sorted;
         private MetadataTable[] tables = new MetadataTable[64];
+        private bool trailing;
 
         internal TablesHeap(MetadataStream str)
         {
@@ -49,6 +50,7 @@ namespace NetPE.Core.Metadata.Heaps
                             row[c.Index] = Decode(c, Width(c, counts) == 2 ? r.ReadUInt16() : r.ReadUInt32());
                         t.Rows.Add(row);
                     }
+            trailing = r.BaseStream.Position < r.BaseStream.Length;
         }
 
         public uint Reserved { get { return reserved; } set { reserved = value; } }
@@ -171,7 +173,9 @@ namespace NetPE.Core.Metadata.Heaps
                             else
                                 w.Write(v);
                         }
-            w.Write(new byte[(4 - ms.Length % 4) % 4]);
+            // Some compilers end the rows with a zero byte before the padding; a stream that had
+            // bytes after its rows keeps one.
+            w.Write(new byte[(4 - (ms.Length + (trailing ? 1 : 0)) % 4) % 4 + (trailing ? 1 : 0)]);
             return ms.ToArray();
         }
     }
