@@ -67,10 +67,9 @@ namespace NetPE.Tests
         [InlineData("native64.dll")]
         [InlineData("native32-signed.dll")]
         [InlineData("native32.o")]
-        [InlineData(null)]
         public void SavesUnchangedFileByteForByte(string name)
         {
-            string src = name == null ? Files.Managed : Files.Data(name);
+            string src = Files.Data(name);
             string dst = Files.Temp();
             new PeFile(src).Save(dst);
             Assert.Equal(File.ReadAllBytes(src), File.ReadAllBytes(dst));

@@ -158,6 +158,22 @@ namespace NetPE.Core
             return alignment == 0 ? value : (value + alignment - 1) / alignment * alignment;
         }
 
+        /// <summary>
+        /// A field that is 8 bytes wide in a PE32+ image and 4 in a PE32 one.
+        /// </summary>
+        internal static ulong ReadWide(BinaryReader r, bool wide)
+        {
+            return wide ? r.ReadUInt64() : r.ReadUInt32();
+        }
+
+        internal static void WriteWide(BinaryWriter w, bool wide, ulong v)
+        {
+            if (wide)
+                w.Write(v);
+            else
+                w.Write((uint)v);
+        }
+
         public void Save(string path)
         {
             MemoryStream ms = new MemoryStream();

@@ -51,5 +51,13 @@ namespace NetPE.Core.DataDirectories
         /// The bytes of the directory table alone: what the entry's Size covers.
         /// </summary>
         public abstract uint GetDirectorySize();
+
+        /// <summary>
+        /// The bytes of a zero-terminated UTF-8 string.
+        /// </summary>
+        protected static uint StringSize(string s)
+        {
+            return (uint)System.Text.Encoding.UTF8.GetByteCount(s) + 1;
+        }
     }
 }

@@ -172,10 +172,5 @@ namespace NetPE.Core.DataDirectories
             }
             return size;
         }
-
-        internal static uint StringSize(string s)
-        {
-            return (uint)System.Text.Encoding.UTF8.GetByteCount(s) + 1;
-        }
     }
 }

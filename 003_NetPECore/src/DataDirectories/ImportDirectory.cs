@@ -79,7 +79,7 @@ namespace NetPE.Core.DataDirectories
                 while (true)
                 {
                     r.BaseStream.Position = thunk;
-                    ulong v = Wide ? r.ReadUInt64() : r.ReadUInt32();
+                    ulong v = PeFile.ReadWide(r, Wide);
                     if (v == 0)
                         break;
                     thunk = r.BaseStream.Position;
@@ -103,16 +103,9 @@ namespace NetPE.Core.DataDirectories
             w.BaseStream.Position = at;
             foreach (ImportFunction f in fs)
             {
-                ulong v = f.HintNameRva != 0 ? f.HintNameRva : (f.Ordinal | (Wide ? 1ul << 63 : 1ul << 31));
-                if (Wide)
-                    w.Write(v);
-                else
-                    w.Write((uint)v);
+                PeFile.WriteWide(w, Wide, f.HintNameRva != 0 ? f.HintNameRva : (f.Ordinal | (Wide ? 1ul << 63 : 1ul << 31)));
             }
-            if (Wide)
-                w.Write(0ul);
-            else
-                w.Write(0u);
+            PeFile.WriteWide(w, Wide, 0);
         }
 
         protected override void Write(VirtualWriter w)
@@ -157,10 +150,10 @@ namespace NetPE.Core.DataDirectories
             uint thunk = Wide ? 8u : 4u;
             foreach (ImportDirectoryEntry e in this)
             {
-                size += ExportDirectory.StringSize(e.Name) + (uint)(e.Functions.Count + 1) * thunk * (e.OriginalFirstThunk != 0 ? 2u : 1u);
+                size += StringSize(e.Name) + (uint)(e.Functions.Count + 1) * thunk * (e.OriginalFirstThunk != 0 ? 2u : 1u);
                 foreach (ImportFunction f in e.Functions)
                     if (f.HintNameRva != 0)
-                        size += 2 + ExportDirectory.StringSize(f.Name);
+                        size += 2 + StringSize(f.Name);
             }
             return size;
         }

@@ -32,19 +32,6 @@ namespace NetPE.Core.DataDirectories
             get { return Entry.File.OptionalHeader.IsPE32Plus; }
         }
 
-        private ulong ReadVA(VirtualReader r)
-        {
-            return Wide ? r.ReadUInt64() : r.ReadUInt32();
-        }
-
-        private void WriteVA(VirtualWriter w, ulong va)
-        {
-            if (Wide)
-                w.Write(va);
-            else
-                w.Write((uint)va);
-        }
-
         private long CallbacksRva
         {
             get { return (long)(addressOfCallBacks - Entry.File.OptionalHeader.WindowsSpecificFields.ImageBase); }
@@ -52,33 +39,33 @@ namespace NetPE.Core.DataDirectories
 
         protected override void Read(VirtualReader r)
         {
-            startAddressOfRawData = ReadVA(r);
-            endAddressOfRawData = ReadVA(r);
-            addressOfIndex = ReadVA(r);
-            addressOfCallBacks = ReadVA(r);
+            startAddressOfRawData = PeFile.ReadWide(r, Wide);
+            endAddressOfRawData = PeFile.ReadWide(r, Wide);
+            addressOfIndex = PeFile.ReadWide(r, Wide);
+            addressOfCallBacks = PeFile.ReadWide(r, Wide);
             sizeOfZeroFill = r.ReadUInt32();
             characteristics = r.ReadUInt32();
             if (addressOfCallBacks == 0)
                 return;
             r.BaseStream.Position = CallbacksRva;
-            for (ulong cb = ReadVA(r); cb != 0; cb = ReadVA(r))
+            for (ulong cb = PeFile.ReadWide(r, Wide); cb != 0; cb = PeFile.ReadWide(r, Wide))
                 callbacks.Add(cb);
         }
 
         protected override void Write(VirtualWriter w)
         {
-            WriteVA(w, startAddressOfRawData);
-            WriteVA(w, endAddressOfRawData);
-            WriteVA(w, addressOfIndex);
-            WriteVA(w, addressOfCallBacks);
+            PeFile.WriteWide(w, Wide, startAddressOfRawData);
+            PeFile.WriteWide(w, Wide, endAddressOfRawData);
+            PeFile.WriteWide(w, Wide, addressOfIndex);
+            PeFile.WriteWide(w, Wide, addressOfCallBacks);
             w.Write(sizeOfZeroFill);
             w.Write(characteristics);
             if (addressOfCallBacks == 0)
                 return;
             w.BaseStream.Position = CallbacksRva;
             foreach (ulong cb in callbacks)
-                WriteVA(w, cb);
-            WriteVA(w, 0);
+                PeFile.WriteWide(w, Wide, cb);
+            PeFile.WriteWide(w, Wide, 0);
         }
 
         public override uint GetDirectorySize()

@@ -176,22 +176,9 @@ namespace NetPE.Core.Pe
             public uint LoaderFlags { get { return loaderFlags; } set { loaderFlags = value; } }
             public uint NumberOfRvaAndSizes { get { return numberOfRvaAndSizes; } set { numberOfRvaAndSizes = value; } }
 
-            private ulong ReadWide(BinaryReader r)
-            {
-                return hdr.IsPE32Plus ? r.ReadUInt64() : r.ReadUInt32();
-            }
-
-            private void WriteWide(BinaryWriter w, ulong v)
-            {
-                if (hdr.IsPE32Plus)
-                    w.Write(v);
-                else
-                    w.Write((uint)v);
-            }
-
             internal void Read(BinaryReader r)
             {
-                imageBase = ReadWide(r);
+                imageBase = PeFile.ReadWide(r, hdr.IsPE32Plus);
                 sectionAlignment = r.ReadUInt32();
                 fileAlignment = r.ReadUInt32();
                 majorOperatingSystemVersion = r.ReadUInt16();
@@ -206,17 +193,17 @@ namespace NetPE.Core.Pe
                 checkSum = r.ReadUInt32();
                 subsystem = (Subsystem)r.ReadUInt16();
                 dllCharacteristics = (DllCharacteristics)r.ReadUInt16();
-                sizeOfStackReserve = ReadWide(r);
-                sizeOfStackCommit = ReadWide(r);
-                sizeOfHeapReserve = ReadWide(r);
-                sizeOfHeapCommit = ReadWide(r);
+                sizeOfStackReserve = PeFile.ReadWide(r, hdr.IsPE32Plus);
+                sizeOfStackCommit = PeFile.ReadWide(r, hdr.IsPE32Plus);
+                sizeOfHeapReserve = PeFile.ReadWide(r, hdr.IsPE32Plus);
+                sizeOfHeapCommit = PeFile.ReadWide(r, hdr.IsPE32Plus);
                 loaderFlags = r.ReadUInt32();
                 numberOfRvaAndSizes = r.ReadUInt32();
             }
 
             internal void Write(BinaryWriter w)
             {
-                WriteWide(w, imageBase);
+                PeFile.WriteWide(w, hdr.IsPE32Plus, imageBase);
                 w.Write(sectionAlignment);
                 w.Write(fileAlignment);
                 w.Write(majorOperatingSystemVersion);
@@ -231,10 +218,10 @@ namespace NetPE.Core.Pe
                 w.Write(checkSum);
                 w.Write((ushort)subsystem);
                 w.Write((ushort)dllCharacteristics);
-                WriteWide(w, sizeOfStackReserve);
-                WriteWide(w, sizeOfStackCommit);
-                WriteWide(w, sizeOfHeapReserve);
-                WriteWide(w, sizeOfHeapCommit);
+                PeFile.WriteWide(w, hdr.IsPE32Plus, sizeOfStackReserve);
+                PeFile.WriteWide(w, hdr.IsPE32Plus, sizeOfStackCommit);
+                PeFile.WriteWide(w, hdr.IsPE32Plus, sizeOfHeapReserve);
+                PeFile.WriteWide(w, hdr.IsPE32Plus, sizeOfHeapCommit);
                 w.Write(loaderFlags);
                 w.Write(numberOfRvaAndSizes);
             }
