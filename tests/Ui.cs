@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using NetPE.TreeNodes;
@@ -17,6 +18,9 @@ namespace NetPE.Tests
     {
         private static Control invoker;
 
+        [DllImport("libX11.so.6")]
+        private static extern IntPtr XOpenDisplay(IntPtr name);
+
         /// <summary>
         /// Runs a test's body on the one thread that runs the windows, with its message loop.
         /// </summary>
@@ -26,17 +30,33 @@ namespace NetPE.Tests
                 if (invoker == null)
                 {
                     ManualResetEvent ready = new ManualResetEvent(false);
+                    // Xvfb resets when its last client leaves and refuses connections meanwhile:
+                    // one connection held open for good lets the windows' own one through.
+                    for (int i = 0; i < 50 && XOpenDisplay(IntPtr.Zero) == IntPtr.Zero; i++)
+                        Thread.Sleep(100);
+                    Exception broken = null;
                     Thread t = new Thread(delegate()
                     {
-                        invoker = new Control();
-                        invoker.CreateControl();
+                        try
+                        {
+                            Control c = new Control();
+                            c.CreateControl();
+                            invoker = c;
+                        }
+                        catch (Exception e)
+                        {
+                            broken = e;
+                        }
                         ready.Set();
-                        Application.Run();
+                        if (broken == null)
+                            Application.Run();
                     });
                     t.IsBackground = true;
                     t.SetApartmentState(ApartmentState.STA);
                     t.Start();
                     ready.WaitOne();
+                    if (broken != null)
+                        throw new Exception("The window thread did not start.", broken);
                 }
             Exception failure = null;
             // One test at a time: another's body would otherwise run inside this one's dialogs.
