@@ -43,6 +43,8 @@ namespace NetPE.Tests
             Assert.Equal(new[] { "add:1:000014c3:", "counter:2:00003008:", "ticks:3:0000705f:kernel32.GetTickCount" },
                 ex.Exports.Select(e => e.Name + ":" + e.Ordinal + ":" + e.Address + ":" + e.Forwarder).ToArray());
             Assert.Equal(0x7bu, ex.GetDirectorySize());
+            ex.Exports[0].Name = "";
+            Assert.Equal(new[] { "1", "counter", "ticks" }, ex.Exports.Select(e => e.ToString()));   // as the list shows them
             RoundTrip<ExportDirectory>(Files.Data("native64.dll"), DataDirectoryType.ExportTable,
                 d => { d.Exports[0].Name = "sub"; d.Exports[1].Address = (Rva)0x3020; },
                 d => { Assert.Equal("sub", d.Exports[0].Name); Assert.Equal(0x3020u, (uint)d.Exports[1].Address); });
@@ -86,6 +88,7 @@ namespace NetPE.Tests
             Assert.Equal(entry & ~0xfffu, (uint)b.PageRva);
             Assert.Equal(RelocationType.HighLow, b.Entries[0].Type);
             Assert.Equal(entry & 0xfff, b.Entries[0].Offset);
+            Assert.Equal((entry & 0xfff).ToString("x4"), b.Entries[0].ToString());
             Assert.Equal(12u, rel.GetDirectorySize());
             RoundTrip<RelocationDirectory>(Files.Data("native64.dll"), DataDirectoryType.BaseReloc,
                 d => d[1].Entries[1].Offset = 0x123,

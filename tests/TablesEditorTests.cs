@@ -66,7 +66,8 @@ namespace NetPE.Tests
                 int parse = RowOf(h, TableType.MemberRef, "Parse");
                 Ui.Modal(() => DoubleClick(ed, 0, parse), d =>
                 {
-                    Ui.Find<NumericUpDown>(d, x => true).Value = 1;
+                    Ui.Find<TextBox>(d, x => x.Parent is NumericUpDown).Text = "1";   // typed: kept out of Value
+                    Assert.Equal(1u, ((MetadataToken)h[TableType.MemberRef].Rows[parse][0]).Index);
                     d.DialogResult = DialogResult.Cancel;
                 });
                 Assert.Equal("TypeRef[1]", ed.grid.Rows[parse].Cells[0].Value);

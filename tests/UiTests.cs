@@ -9,6 +9,7 @@ using NetPE.Core.Metadata;
 using NetPE.Core.Metadata.Heaps;
 using NetPE.Core.Metadata.Tables;
 using NetPE.Core.Pe;
+using NetPE.Core.Relocs;
 using NetPE.TreeNodes;
 using Xunit;
 
@@ -64,6 +65,15 @@ namespace NetPE.Tests
             Ui.Raise(t, "OnLostFocus", EventArgs.Empty);
         }
 
+        // Types into a grid's cell and commits it, as Mono's grid does when the user presses Return.
+        static void Type(DataGridView g, int row, string text)
+        {
+            g.CurrentCell = g.Rows[row].Cells[0];
+            g.BeginEdit(true);
+            g.EditingControl.Text = text;
+            g.EndEdit();
+        }
+
         [Fact]
         public void EveryNodeShowsItsEditorWithTheFilesValues()
         {
@@ -105,13 +115,27 @@ namespace NetPE.Tests
 
                 TextBox pts = Field(Ui.Select(m, Ui.Node(m.tree.Nodes, "PE Header")), "PointerToSymbolTable");
                 Enter(pts, "1234");
-                Enter(pts, "123456789");                                 // too long: reverts
+                foreach (string wrong in new[] { "123456789", "zz", "" })  // too long, not hex, empty: revert
+                    Enter(pts, wrong);
                 Assert.Equal("00001234", pts.Text);
+                TextBox tls = Field(Ui.Select(m, Ui.Node(m.tree.Nodes, "TLSTable")), "Address");
+                Enter(tls, "zz");
+                Assert.Equal("00004048", tls.Text);
 
                 ListBox sects = Ui.Find<ListBox>(Ui.Select(m, Ui.Node(m.tree.Nodes, "Sections")), l => true);
                 Ui.Menu(sects, "Add");
 
-                Enter(Field(Ui.Select(m, Ui.Node(m.tree.Nodes, "TLS Directory")), "SizeOfZeroFill"), "40");
+                BaseEditor tlsd = Ui.Select(m, Ui.Node(m.tree.Nodes, "TLS Directory"));
+                Enter(Field(tlsd, "SizeOfZeroFill"), "40");
+                Ui.Modal(() => Ui.Click(tlsd, "List`1"), d =>
+                {
+                    DataGridView cbs = Ui.Find<DataGridView>(d, x => true);
+                    Type(cbs, 0, "61e815f0");                                // hex, as the grid shows it
+                    Type(cbs, 3, "61e81600");                                // the new row adds a callback
+                    cbs.Rows[1].Selected = true;
+                    Ui.Raise(cbs, "OnKeyDown", new KeyEventArgs(Keys.Delete));
+                    d.DialogResult = DialogResult.OK;
+                });
                 Ui.Click(Ui.Select(m, Ui.Node(m.tree.Nodes, "TLSTable")), "Save");
 
                 StreamHexEditor hex = (StreamHexEditor)Ui.Select(m, Ui.Node(m.tree.Nodes, "Virtual Space"));
@@ -133,7 +157,40 @@ namespace NetPE.Tests
                 Assert.Equal("newSect", g.SectionHeaders[10].Name);
                 Assert.Equal(0xAB, g.SectionHeaders[1].Data[4]);
                 Assert.Equal(0x1100u, g.SectionHeaders[9].VirtualSize);
-                Assert.Equal(0x40u, DirectoryTests.Load<TLSDirectory>(g, DataDirectoryType.TLSTable).SizeOfZeroFill);
+                TLSDirectory saved = DirectoryTests.Load<TLSDirectory>(g, DataDirectoryType.TLSTable);
+                Assert.Equal(0x40u, saved.SizeOfZeroFill);
+                Assert.Equal(new ulong[] { 0x61e815f0, 0x61e81590, 0x61e81600 }, saved.Callbacks.ToArray());
+            });
+        }
+
+        [Fact]
+        public void RefusedEditsAreShownAndWriteNothing()
+        {
+            Ui.Run(delegate
+            {
+                Main m = Ui.Open(Files.Data("native32.dll"));
+                PeFile f = (PeFile)((BaseNode)m.tree.Nodes[0]).Data;
+                List<string> said = new List<string>();
+                Action<Form> ok = b => { said.Add(b.GetType().Name); b.DialogResult = DialogResult.OK; };
+
+                StreamHexEditor hex = (StreamHexEditor)Ui.Select(m, Ui.Node(m.tree.Nodes, "Virtual Space"));
+                Ui.Modal(() => Ui.Menu(hex, "Resize"), Ui.Type("10"), ok);       // below the last section
+                Ui.Modal(() => Ui.Menu(hex, "Goto"), Ui.Type("6000"));           // .bss: no data in the file
+                Ui.Raise(hex, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 72, 7, 0));
+                Ui.Modal(() => Ui.Raise(hex, "OnKeyPress", new KeyPressEventArgs('7')), ok);
+                Assert.Equal(0xb1dcL, ((VirtualStream)hex.Object).Length);
+
+                // A relocation more than .reloc holds is refused whole.
+                DirectoryNode node = (DirectoryNode)Ui.Node(m.tree.Nodes, "BaseReloc");
+                DataDirectoryEntry entry = (DataDirectoryEntry)node.Data;
+                Ui.Click(Ui.Select(m, node), "Load");
+                RelocationDirectory rel = (RelocationDirectory)((BaseNode)node.Nodes[0]).Data;
+                byte[] before = (byte[])f.SectionHeaders.Last().Data.Clone();
+                rel[0].Entries.Add(new RelocationEntry());
+                Ui.Modal(() => Ui.Click(Ui.Select(m, node), "Save"), Ui.Answer(DialogResult.Yes), Ui.Answer(DialogResult.Yes), ok);
+                Assert.Equal(new[] { "MessageBoxForm", "MessageBoxForm", "MessageBoxForm" }, said);
+                Assert.Equal(before, f.SectionHeaders.Last().Data);
+                Assert.Equal(0x1dcu, entry.Size);
             });
         }
 
@@ -202,12 +259,19 @@ namespace NetPE.Tests
                 Assert.NotNull(heap[TableType.ParamPtr]);
                 Assert.Same(heap[TableType.ParamPtr], tables.treeView1.Nodes.Cast<TreeNode>().Last().Tag);
 
+                TextBox major = Field(Ui.Select(m, Ui.Node(m.tree.Nodes, "CLR Directory")), "MajorRuntimeVersion");
+                Enter(major, "zz");
+                Assert.Equal("0002", major.Text);
+
                 BaseNode md = Ui.Node(m.tree.Nodes, "Metadata");
+                MetadataRoot root = (MetadataRoot)md.Data;
                 DataGridView streams = Ui.Find<DataGridView>(Ui.Select(m, md), g => true);
-                Ui.Raise(streams, "OnNewRowNeeded", new DataGridViewRowEventArgs(streams.Rows[5]));
-                Assert.Equal(6, ((MetadataRoot)md.Data).Count);
-                Ui.Raise(streams, "OnCellValuePushed", new DataGridViewCellValueEventArgs(0, 5) { Value = "#Extra" });
-                Assert.Equal("#Extra", md.Nodes[5].Text);
+                Type(streams, 5, "#Extra");
+                streams.Rows[2].Selected = true;
+                Ui.Raise(streams, "OnKeyDown", new KeyEventArgs(Keys.Delete));
+                Ui.Select(m, md.Parent);                                 // disposed, the grid drops all rows
+                Assert.Equal(new[] { "#~", "#Strings", "#GUID", "#Blob", "#Extra" }, root.Select(x => x.Name));
+                Assert.Equal(root.Select(x => x.Name), md.Nodes.Cast<TreeNode>().Select(n => n.Text));
             });
         }
     }

@@ -183,18 +183,24 @@ namespace NetPE
 				{
 					bool isn = ((CLRDirectory.RuntimeFlags)typeof(CLRDirectory).GetProperty("Flags").GetValue(Object, null) & CLRDirectory.RuntimeFlags.NativeEntryPoint)
 						== CLRDirectory.RuntimeFlags.NativeEntryPoint;
-					if (isn)
+					try
 					{
-						// Leading zeros are trimmed before the length check, so "00000001234"
-						// passes but nine significant digits are ignored. Empty or non-hex text
-						// still reaches UInt32.Parse and throws.
-						if (txt.TrimStart('0').Length <= 8)
-							typeof(CLRDirectory).GetProperty("EntryPointCodes").SetValue(Object, (NetPE.Core.Rva)UInt32.Parse(txt, System.Globalization.NumberStyles.HexNumber), null);
+						if (isn)
+						{
+							// Leading zeros are trimmed before the length check, so "00000001234"
+							// passes but nine significant digits are ignored, and so is empty or
+							// non-hex text.
+							if (txt.TrimStart('0').Length <= 8)
+								typeof(CLRDirectory).GetProperty("EntryPointCodes").SetValue(Object, (NetPE.Core.Rva)UInt32.Parse(txt, System.Globalization.NumberStyles.HexNumber), null);
+						}
+						else
+						{
+							if (txt.TrimStart('0').Length <= 8)
+								typeof(CLRDirectory).GetProperty("EntryPointToken").SetValue(Object, new MetadataToken(UInt32.Parse(txt, System.Globalization.NumberStyles.HexNumber)), null);
+						}
 					}
-					else
+					catch (FormatException)
 					{
-						if (txt.TrimStart('0').Length <= 8)
-							typeof(CLRDirectory).GetProperty("EntryPointToken").SetValue(Object, new MetadataToken(UInt32.Parse(txt, System.Globalization.NumberStyles.HexNumber)), null);
 					}
 					// The flag is read before parsing, and that same value chooses how to
 					// redisplay, so the box is always refilled from the field that was just
@@ -208,27 +214,34 @@ namespace NetPE
 					return;
 				}
 				Reflection.PropertyInfo info = (sender as Windows.Control).Tag as Reflection.PropertyInfo;
-				switch (info.PropertyType.FullName)
+				try
 				{
-					// Rva rows are not written back; they are only reformatted below.
-					case "NetPE.Core.Rva":
-						break;
+					switch (info.PropertyType.FullName)
+					{
+						// Rva rows are not written back; they are only reformatted below.
+						case "NetPE.Core.Rva":
+							break;
 
-					case "System.UInt16":
-						// Values wider than four significant hex digits are dropped silently, and
-						// the box then reverts to the stored value.
-						if (txt.TrimStart('0').Length <= 4)
-							info.SetValue(Object, UInt16.Parse(txt, System.Globalization.NumberStyles.HexNumber), null);
-						break;
-					case "System.UInt32":
-						if (txt.TrimStart('0').Length <= 8)
-							info.SetValue(Object, UInt32.Parse(txt, System.Globalization.NumberStyles.HexNumber), null);
-						break;
-					default:
-						// Only the three text box types are routed here; other types get a dialog
-						// button.
-						throw new InvalidOperationException();
+						case "System.UInt16":
+							// Values wider than four significant hex digits, and text that is not
+							// hex, are dropped silently, and the box then reverts to the stored
+							// value.
+							if (txt.TrimStart('0').Length <= 4)
+								info.SetValue(Object, UInt16.Parse(txt, System.Globalization.NumberStyles.HexNumber), null);
+							break;
+						case "System.UInt32":
+							if (txt.TrimStart('0').Length <= 8)
+								info.SetValue(Object, UInt32.Parse(txt, System.Globalization.NumberStyles.HexNumber), null);
+							break;
+						default:
+							// Only the three text box types are routed here; other types get a dialog
+							// button.
+							throw new InvalidOperationException();
 
+					}
+				}
+				catch (FormatException)
+				{
 				}
 
 				onevent = true;

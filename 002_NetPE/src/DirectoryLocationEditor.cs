@@ -131,20 +131,27 @@ namespace NetPE
             {
                 var pro = (sender as Control).Tag as PropertyInfo;
                 var value = (sender as Control).Text;
-                switch (pro.PropertyType.FullName)
+                try
                 {
-                    case "NetPE.Core.Rva":
-                        // Leading zeros are trimmed, so any number of them is allowed, but more
-                        // than 8 significant hex digits leaves the value unchanged.
-                        if (value.TrimStart('0').Length <= 8)
-                            pro.SetValue(Object, (Rva)uint.Parse(value, NumberStyles.HexNumber), null);
-                        break;
-                    case "System.UInt32":
-                        if (value.TrimStart('0').Length <= 8)
-                            pro.SetValue(Object, uint.Parse(value, NumberStyles.HexNumber), null);
-                        break;
-                    default:
-                        throw new InvalidOperationException();
+                    switch (pro.PropertyType.FullName)
+                    {
+                        case "NetPE.Core.Rva":
+                            // Leading zeros are trimmed, so any number of them is allowed, but more
+                            // than 8 significant hex digits, or text that is not hex, leaves the
+                            // value unchanged.
+                            if (value.TrimStart('0').Length <= 8)
+                                pro.SetValue(Object, (Rva)uint.Parse(value, NumberStyles.HexNumber), null);
+                            break;
+                        case "System.UInt32":
+                            if (value.TrimStart('0').Length <= 8)
+                                pro.SetValue(Object, uint.Parse(value, NumberStyles.HexNumber), null);
+                            break;
+                        default:
+                            throw new InvalidOperationException();
+                    }
+                }
+                catch (FormatException)
+                {
                 }
                 onevent = true;
                 switch (pro.PropertyType.FullName)
@@ -206,7 +213,15 @@ namespace NetPE
                     return;
             }
 
-            dd.Save(new VirtualWriter(file.SectionHeaders.GetVirtualStream()));
+            // A directory that no longer fits where the file has data is refused whole.
+            try
+            {
+                dd.Save(new VirtualWriter(file.SectionHeaders.GetVirtualStream()));
+            }
+            catch (IOException ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
         }
 
         /// <summary>

@@ -110,7 +110,7 @@ namespace NetPE
                 view.CellValueNeeded += new DataGridViewCellValueEventHandler(viewCellValueNeeded);
                 view.CellValuePushed += new DataGridViewCellValueEventHandler(viewCellValuePushed);
                 view.NewRowNeeded += new DataGridViewRowEventHandler(viewNewRowNeeded);
-                view.UserDeletingRow += new DataGridViewRowCancelEventHandler(viewUserDeletingRow);
+                view.RowsRemoved += new DataGridViewRowsRemovedEventHandler(viewRowsRemoved);
                 //
                 // val
                 //
@@ -125,12 +125,19 @@ namespace NetPE
 
             /// <summary>
             /// The stream and its tree node are removed at the same index, so the two lists have to
-            /// stay in the same order.
+            /// stay in the same order. Mono's grid raises no UserDeletingRow: its Delete key removes
+            /// the row and raises RowsRemoved. After such a deletion the grid, its new row counted,
+            /// has as many rows as there are streams; rows that the grid removes of its own, such
+            /// as all of them as it closes, leave it another count, or come before it has a root.
             /// </summary>
-            private void viewUserDeletingRow(object sender, DataGridViewRowCancelEventArgs e)
+            private void viewRowsRemoved(object sender, DataGridViewRowsRemovedEventArgs e)
             {
-                (Object as MetadataRoot).RemoveAt(e.Row.Index);
-                n.Nodes.RemoveAt(e.Row.Index);
+                MetadataRoot root = Object as MetadataRoot;
+                if (root != null && e.RowIndex < root.Count && view.RowCount == root.Count)
+                {
+                    root.RemoveAt(e.RowIndex);
+                    n.Nodes.RemoveAt(e.RowIndex);
+                }
             }
 
             /// <summary>
@@ -173,6 +180,10 @@ namespace NetPE
 
             void viewCellValuePushed(object sender, DataGridViewCellValueEventArgs e)
             {
+                // Mono's grid raises no NewRowNeeded, so a name typed into the new row adds its
+                // stream here.
+                if (e.RowIndex == (Object as MetadataRoot).Count)
+                    viewNewRowNeeded(sender, null);
                 if (e.RowIndex < (Object as MetadataRoot).Count)
                 {
                     if (e.ColumnIndex == 0)

@@ -163,7 +163,7 @@ namespace NetPE
                 ed.ValueChanged += delegate { row[col.Index] = ed.Object; };
                 BaseDialog dlg = new BaseDialog(null);
                 dlg.Text = col.Name;
-                dlg.ClientSize = new Size(170, 28);
+                dlg.ClientSize = ed.Size;
                 dlg.Controls.Add(ed);
                 dlg.ShowDialog();
             }

@@ -36,7 +36,9 @@ namespace NetPE
 			try
 			{
 				(Object as NetPE.Core.Metadata.MetadataToken).Type = (NetPE.Core.Metadata.MetadataTokenType)System.Enum.Parse(typeof(NetPE.Core.Metadata.MetadataTokenType), comboBox1.SelectedItem.ToString());
-				(Object as NetPE.Core.Metadata.MetadataToken).Index = (uint)numericUpDown1.Value;
+				// The index is read from the box's text: Mono's spinner keeps a typed number out of
+				// Value when the box loses focus.
+				(Object as NetPE.Core.Metadata.MetadataToken).Index = uint.Parse(numericUpDown1.Text, System.Globalization.NumberStyles.HexNumber);
 				if (ValueChanged != null)
 					ValueChanged(this, new System.EventArgs());
 			}
@@ -141,6 +143,7 @@ namespace NetPE
 			this.numericUpDown1.Name = "numericUpDown1";
 			this.numericUpDown1.Size = new System.Drawing.Size(73, 20);
 			this.numericUpDown1.ValueChanged += new System.EventHandler(this.valChanged);
+			this.numericUpDown1.TextChanged += new System.EventHandler(this.valChanged);
 			this.numericUpDown1.TabIndex = 1;
 			// 
 			// MetadataTokenEditor

@@ -40,7 +40,7 @@ namespace NetPE
             view.CellValuePushed += new DataGridViewCellValueEventHandler(viewCellValuePushed);
             view.CellParsing += new DataGridViewCellParsingEventHandler(viewCellParsing);
             view.NewRowNeeded += new DataGridViewRowEventHandler(viewNewRowNeeded);
-			view.UserDeletingRow += new DataGridViewRowCancelEventHandler(viewUserDeletingRow);
+			view.RowsRemoved += new DataGridViewRowsRemovedEventHandler(viewRowsRemoved);
 
 			val.HeaderText = "Value";
 			val.Name = "val";
@@ -54,11 +54,15 @@ namespace NetPE
 
 		/// <summary>
 		/// The deleted row's index is removed from the list, so grid rows and list entries must
-		/// stay aligned.
+		/// stay aligned. Mono's grid raises no UserDeletingRow: its Delete key removes the row and
+		/// raises RowsRemoved. After such a deletion the grid, its new row counted, has as many
+		/// rows as the list has entries; rows that the grid removes of its own, such as all of
+		/// them as it closes, leave it another count.
 		/// </summary>
-		private void viewUserDeletingRow(object sender, DataGridViewRowCancelEventArgs e)
+		private void viewRowsRemoved(object sender, DataGridViewRowsRemovedEventArgs e)
 		{
-			(Object as IList).RemoveAt(e.Row.Index);
+			if (e.RowIndex < (Object as IList).Count && view.RowCount == (Object as IList).Count)
+				(Object as IList).RemoveAt(e.RowIndex);
 		}
 
 		/// <summary>
@@ -97,8 +101,10 @@ namespace NetPE
 
 		protected override void RefreshData()
 		{
-			// One extra row beyond Count is the grid's new-entry row.
-			view.RowCount = (Object as IList).Count + 1;
+			// One extra row beyond Count is the grid's new-entry row. A list of fixed size, such
+			// as an array, has none, and its rows cannot be deleted.
+			view.AllowUserToAddRows = view.AllowUserToDeleteRows = !(Object as IList).IsFixedSize;
+			view.RowCount = (Object as IList).Count + (view.AllowUserToAddRows ? 1 : 0);
 			// Unsigned values are shown in hex to match how CellParsing reads them.
 			if (Object.GetType().GetInterface("IList`1").GetGenericArguments()[0].FullName.StartsWith("System.UInt"))
 				val.DefaultCellStyle.Format = "x";
@@ -109,14 +115,27 @@ namespace NetPE
         private void viewCellValueNeeded(object sender, DataGridViewCellValueEventArgs e)
         {
 			// The new-entry row at index Count has no list value behind it, so it is skipped.
+			// Values are handed to the grid as text in the column's format: Mono's grid reads
+			// typed text with the type of the value it holds, which would take hex as decimal.
 			if (e.RowIndex < (Object as IList).Count && e.ColumnIndex == val.Index)
-				e.Value = (Object as IList)[e.RowIndex];
+				e.Value = string.Format("{0:" + val.DefaultCellStyle.Format + "}", (Object as IList)[e.RowIndex]);
         }
 
+        /// <summary>
+        /// Mono's grid raises neither NewRowNeeded nor CellParsing, so a value typed into the new
+        /// row adds its entry here, and typed text is parsed here.
+        /// </summary>
         private void viewCellValuePushed(object sender, DataGridViewCellValueEventArgs e)
         {
+			if (e.RowIndex == (Object as IList).Count)
+				viewNewRowNeeded(sender, null);
 			if (e.RowIndex < (Object as IList).Count && e.ColumnIndex == val.Index)
-				(Object as IList)[e.RowIndex] = e.Value;
+			{
+				DataGridViewCellParsingEventArgs p = new DataGridViewCellParsingEventArgs(e.RowIndex, e.ColumnIndex, e.Value, null, null);
+				if (e.Value is string)
+					viewCellParsing(sender, p);
+				(Object as IList)[e.RowIndex] = p.Value;
+			}
         }
     }
 }

@@ -234,11 +234,11 @@ namespace NetPE
                     case "System.DateTime":
                         var dtp = new DateTimePicker();
                         dtp.BackColor = Color.Black;
-                        dtp.ForeColor = Color.White;
+                        // The picker draws its text on its own white box, so the text is black.
+                        dtp.ForeColor = Color.Black;
                         dtp.Format = DateTimePickerFormat.Custom;
-                        // hh is the 12-hour clock and the format has no AM/PM part, so 13:00 and
-                        // 01:00 look the same.
-                        dtp.CustomFormat = "dd/MM/yyyy hh:mm:ss";
+                        // HH is the 24-hour clock, so 13:00 and 01:00 read apart.
+                        dtp.CustomFormat = "dd/MM/yyyy HH:mm:ss";
                         dtp.Width = 200;
                         dtp.Anchor = AnchorStyles.None;
                         dtp.Value = (DateTime) pros[i].GetValue(Object, null);
@@ -294,8 +294,8 @@ namespace NetPE
 
         /// <summary>
         /// Runs when an editor loses focus. It parses the text, assigns it to the property and then
-        /// writes back the property's value as stored. Parse errors, such as empty or non-hex text,
-        /// are not caught and propagate from the handler.
+        /// writes back the property's value as stored. Text that does not parse, such as empty or
+        /// non-hex text, leaves the value as it was, as too many digits do.
         /// </summary>
         private void PropChanged(object sender, EventArgs e)
         {
@@ -303,41 +303,47 @@ namespace NetPE
             {
                 var pro = (sender as Control).Tag as PropertyInfo;
                 var value = (sender as Control).Text;
-                switch (pro.PropertyType.FullName)
+                try
                 {
-                    case "NetPE.Core.Rva":
-                        // Leading zeros are trimmed before the length check, so "00001234" is
-                        // accepted for a 32-bit field. Text with more significant digits than the
-                        // type holds is ignored, and the control is reset to the current value.
-                        if (value.TrimStart('0').Length <= 8)
-                            pro.SetValue(Object, (Rva) uint.Parse(value, NumberStyles.HexNumber), null);
-                        break;
-                    case "System.String":
-                        pro.SetValue(Object, value, null);
-                        break;
-                    case "System.Byte":
-                        if (value.TrimStart('0').Length <= 2)
-                            pro.SetValue(Object, byte.Parse(value, NumberStyles.HexNumber), null);
-                        break;
-                    case "System.UInt16":
-                        if (value.TrimStart('0').Length <= 4)
-                            pro.SetValue(Object, ushort.Parse(value, NumberStyles.HexNumber), null);
-                        break;
-                    case "System.UInt32":
-                        if (value.TrimStart('0').Length <= 8)
-                            pro.SetValue(Object, uint.Parse(value, NumberStyles.HexNumber), null);
-                        break;
-                    case "System.UInt64":
-                        if (value.TrimStart('0').Length <= 16)
-                            pro.SetValue(Object, ulong.Parse(value, NumberStyles.HexNumber), null);
-                        break;
-                    case "System.DateTime":
-                        // For the date picker, Value is used rather than Text, since its Text is
-                        // formatted to the display format.
-                        pro.SetValue(Object, (sender as DateTimePicker).Value, null);
-                        break;
-                    default:
-                        throw new InvalidOperationException();
+                    switch (pro.PropertyType.FullName)
+                    {
+                        case "NetPE.Core.Rva":
+                            // Leading zeros are trimmed before the length check, so "00001234" is
+                            // accepted for a 32-bit field. Text with more significant digits than the
+                            // type holds is ignored, and the control is reset to the current value.
+                            if (value.TrimStart('0').Length <= 8)
+                                pro.SetValue(Object, (Rva) uint.Parse(value, NumberStyles.HexNumber), null);
+                            break;
+                        case "System.String":
+                            pro.SetValue(Object, value, null);
+                            break;
+                        case "System.Byte":
+                            if (value.TrimStart('0').Length <= 2)
+                                pro.SetValue(Object, byte.Parse(value, NumberStyles.HexNumber), null);
+                            break;
+                        case "System.UInt16":
+                            if (value.TrimStart('0').Length <= 4)
+                                pro.SetValue(Object, ushort.Parse(value, NumberStyles.HexNumber), null);
+                            break;
+                        case "System.UInt32":
+                            if (value.TrimStart('0').Length <= 8)
+                                pro.SetValue(Object, uint.Parse(value, NumberStyles.HexNumber), null);
+                            break;
+                        case "System.UInt64":
+                            if (value.TrimStart('0').Length <= 16)
+                                pro.SetValue(Object, ulong.Parse(value, NumberStyles.HexNumber), null);
+                            break;
+                        case "System.DateTime":
+                            // For the date picker, Value is used rather than Text, since its Text is
+                            // formatted to the display format.
+                            pro.SetValue(Object, (sender as DateTimePicker).Value, null);
+                            break;
+                        default:
+                            throw new InvalidOperationException();
+                    }
+                }
+                catch (FormatException)
+                {
                 }
                 // The write-back shows the value the property actually kept, in canonical form.
                 // For example, typing "ff" into a UInt16 field displays "00ff".

@@ -246,7 +246,23 @@ namespace NetPE
             }
         }
 
+        /// <summary>
+        /// A byte that the stream refuses, such as one where the image has no data in the file,
+        /// is shown as a message and nothing moves.
+        /// </summary>
         protected override void OnKeyPress(KeyPressEventArgs e)
+        {
+            try
+            {
+                TypeByte(e);
+            }
+            catch (IOException ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
+        }
+
+        void TypeByte(KeyPressEventArgs e)
         {
             if (!canEdit || selStart == -1 || selStart >= (Object as Stream).Length)
                 return;
@@ -387,9 +403,16 @@ namespace NetPE
             if (dlg.ShowDialog() != DialogResult.OK)
                 return;
 
-            (Object as Stream).SetLength(dlg.NewSize);
-            selStart = -1;
-            selEnd = -1;
+            try
+            {
+                (Object as Stream).SetLength(dlg.NewSize);
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                MessageBox.Show("Invalid size!");
+                return;
+            }
+            RefreshData();
         }
     }
 }

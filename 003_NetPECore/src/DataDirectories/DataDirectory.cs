@@ -32,10 +32,17 @@ namespace NetPE.Core.DataDirectories
             entry.TotalSize = GetTotalSize();
         }
 
+        /// <summary>
+        /// Writes the directory once to a stream that only checks, so that one that reaches past
+        /// the file's data throws IOException before any byte is written; then for real.
+        /// </summary>
         public void Save(VirtualWriter w)
         {
-            w.BaseStream.Position = entry.Address;
-            Write(w);
+            foreach (VirtualWriter to in new VirtualWriter[] { new VirtualWriter(new VirtualStream(entry.File.SectionHeaders, true)), w })
+            {
+                to.BaseStream.Position = entry.Address;
+                Write(to);
+            }
         }
 
         protected abstract void Read(VirtualReader r);

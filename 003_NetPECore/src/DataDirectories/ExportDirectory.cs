@@ -48,6 +48,14 @@ namespace NetPE.Core.DataDirectories
             public Rva NameRva { get { return nameRva; } set { nameRva = value; } }
             public string Name { get { return name; } set { name = value; } }
             public string Forwarder { get { return forwarder; } set { forwarder = value; } }
+
+            /// <summary>
+            /// The name, or the ordinal of an export that has none.
+            /// </summary>
+            public override string ToString()
+            {
+                return name != "" ? name : ordinal.ToString();
+            }
         }
 
         private uint FunctionCount

@@ -24,7 +24,7 @@ namespace NetPE.Core.Pe
         /// </summary>
         public VirtualStream GetVirtualStream()
         {
-            return new VirtualStream(this);
+            return new VirtualStream(this, false);
         }
     }
 }

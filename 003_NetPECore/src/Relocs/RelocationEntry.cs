@@ -26,5 +26,10 @@ namespace NetPE.Core.Relocs
 
         public RelocationType Type { get { return type; } set { type = value; } }
         public ushort Offset { get { return offset; } set { offset = value; } }
+
+        public override string ToString()
+        {
+            return offset.ToString("x4");
+        }
     }
 }
