@@ -102,20 +102,21 @@ namespace NetPE.Tests
             CLRDirectory clr = Clr(f);
             TablesHeap h = Tables(clr);
             StringToken name = (StringToken)Row(h, TableType.TypeDef, "Sample")[1];
-            ((StringsHeap)name.Container).SetValue(name, "Renamed");
+            ((StringsHeap)name.Container).SetValue(name, "Renamed1");
             MetadataRow guarded = Row(h, TableType.MethodDef, "Guarded");
             guarded[2] = (ushort)((ushort)guarded[2] | 0x20);                         // Final
             clr.Save(new VirtualWriter(f.SectionHeaders.GetVirtualStream()));
             Action<CLRDirectory> check = d =>
             {
                 TablesHeap t = Tables(d);
-                Assert.NotNull(Row(t, TableType.TypeDef, "Renamed"));
+                Assert.NotNull(Row(t, TableType.TypeDef, "Renamed1"));
                 Assert.Equal(0x20, (ushort)Row(t, TableType.MethodDef, "Guarded")[2] & 0x20);
             };
             check(Clr(f));
             string dst = Files.Temp();
             f.Save(dst);
             check(Clr(new PeFile(dst)));
+            Assert.All(Clr(new PeFile(dst)).Metadata, x => Assert.Equal(0, x.Length % 4));      // ECMA-335 II.24.2.2
         }
 
         [Fact]

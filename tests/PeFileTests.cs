@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using NetPE.Core;
 using NetPE.Core.DataDirectories;
 using NetPE.Core.Pe;
@@ -79,20 +80,66 @@ namespace NetPE.Tests
         public void HeaderFieldAndSectionByteSurviveSave()
         {
             PeFile f = new PeFile(Files.Data("native32.dll"));
+            DOSHeader dos = f.DOSHeader;
+            DataDirectoryEntry tls = Entry(f, DataDirectoryType.TLSTable);
             f.PEHeader.TimeDateStamp = new DateTime(2020, 5, 17, 8, 30, 0);
             f.OptionalHeader.WindowsSpecificFields.MajorImageVersion = 0x1234;
             VirtualStream vs = f.SectionHeaders.GetVirtualStream();
             vs.Position = 0x3004;
             vs.Write(new byte[] { 0xAB, 0xCD }, 0, 2);
+
+            // The header objects and the headers part of the virtual space are one set of bytes.
+            long opt = dos.e_lfanew + 24;
+            vs.Position = opt + 44;
+            Assert.Equal(0x1234, new VirtualReader(vs).ReadUInt16());       // MajorImageVersion
+            vs.Position = 0x4E;
+            vs.Write(new byte[] { 0x74, 0x48 }, 0, 2);                        // in the DOS stub
+            vs.Position = opt + 96 + 9 * 8 + 4;
+            new VirtualWriter(vs).Write(0x20u);                               // the TLS entry's Size
+            Assert.Same(dos, f.DOSHeader);
+            Assert.Equal((byte)'H', dos.Stub[0xF]);
+            Assert.Same(tls, Entry(f, DataDirectoryType.TLSTable));
+            Assert.Equal(0x20u, tls.Size);
             string dst = Files.Temp();
             f.Save(dst);
 
             PeFile g = new PeFile(dst);
             Assert.Equal(new DateTime(2020, 5, 17, 8, 30, 0), g.PEHeader.TimeDateStamp);
             Assert.Equal(0x1234, g.OptionalHeader.WindowsSpecificFields.MajorImageVersion);
+            Assert.Equal(0x20u, Entry(g, DataDirectoryType.TLSTable).Size);
             Assert.Equal(new byte[] { 0xAB, 0xCD }, g.SectionHeaders[1].Data.Skip(4).Take(2).ToArray());
             byte[] raw = File.ReadAllBytes(dst);
             Assert.Equal(0xAB, raw[0x1a00 + 4]);
+            Assert.Equal("tH", Encoding.ASCII.GetString(raw, 0x4E, 2));
+        }
+
+        [Fact]
+        public void SymbolTableAfterTheSectionsIsPointedAtWhereItMoves()
+        {
+            // native32.dll given a COFF symbol table after its sections, as a build that keeps
+            // symbols has one.
+            byte[] raw = File.ReadAllBytes(Files.Data("native32.dll"));
+            byte[] symbols = Enumerable.Range(1, 22).Select(i => (byte)i).ToArray();
+            BitConverter.GetBytes(raw.Length).CopyTo(raw, BitConverter.ToInt32(raw, 0x3c) + 12);
+            string src = Files.Temp();
+            File.WriteAllBytes(src, raw.Concat(symbols).ToArray());
+            PeFile f = new PeFile(src);
+            Action<uint> saved = at =>
+            {
+                string dst = Files.Temp();
+                f.Save(dst);
+                Assert.Equal(at, new PeFile(dst).PEHeader.PointerToSymbolTable);
+                Assert.Equal(symbols, File.ReadAllBytes(dst).Skip((int)at).ToArray());
+            };
+            Section s = new Section(f.SectionHeaders);
+            s.VirtualAddress = (Rva)0xc000;
+            s.PointerToRawData = 0x3400;
+            s.SizeOfRawData = 0x200;
+            f.SectionHeaders.Add(s);
+            saved(0x3600);
+            f.SectionHeaders.Remove(s);
+            f.SectionHeaders.RemoveAt(9);                                     // .reloc, the last
+            saved(0x3200);
         }
 
         [Fact]

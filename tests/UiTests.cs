@@ -164,7 +164,7 @@ namespace NetPE.Tests
         }
 
         [Fact]
-        public void RefusedEditsAreShownAndWriteNothing()
+        public void RefusedEditsWriteNothingAndSavedDirectoriesSizeTheirEntry()
         {
             Ui.Run(delegate
             {
@@ -180,17 +180,28 @@ namespace NetPE.Tests
                 Ui.Modal(() => Ui.Raise(hex, "OnKeyPress", new KeyPressEventArgs('7')), ok);
                 Assert.Equal(0xb1dcL, ((VirtualStream)hex.Object).Length);
 
-                // A relocation more than .reloc holds is refused whole.
+                // A relocation more than .reloc holds is refused whole; a block fewer is saved, and
+                // the entry takes the directory's new size.
                 DirectoryNode node = (DirectoryNode)Ui.Node(m.tree.Nodes, "BaseReloc");
                 DataDirectoryEntry entry = (DataDirectoryEntry)node.Data;
                 Ui.Click(Ui.Select(m, node), "Load");
                 RelocationDirectory rel = (RelocationDirectory)((BaseNode)node.Nodes[0]).Data;
                 byte[] before = (byte[])f.SectionHeaders.Last().Data.Clone();
                 rel[0].Entries.Add(new RelocationEntry());
-                Ui.Modal(() => Ui.Click(Ui.Select(m, node), "Save"), Ui.Answer(DialogResult.Yes), Ui.Answer(DialogResult.Yes), ok);
+                Action save = () => Ui.Click(Ui.Select(m, node), "Save");
+                Ui.Modal(save, Ui.Answer(DialogResult.Yes), Ui.Answer(DialogResult.Yes), ok);
                 Assert.Equal(new[] { "MessageBoxForm", "MessageBoxForm", "MessageBoxForm" }, said);
                 Assert.Equal(before, f.SectionHeaders.Last().Data);
                 Assert.Equal(0x1dcu, entry.Size);
+                rel.RemoveAt(4);
+                Ui.Modal(save, Ui.Answer(DialogResult.Yes), Ui.Answer(DialogResult.Yes));
+                Assert.Equal("000001ce", Field(Ui.Find<DirectoryLocationEditor>(m, x => true), "Size").Text);
+                string dst = Files.Temp();
+                m.SaveFile(dst);
+                PeFile g = new PeFile(dst);
+                Assert.Equal(4, DirectoryTests.Load<RelocationDirectory>(g, DataDirectoryType.BaseReloc).Count);
+                Assert.Equal(0x1ceu, g.OptionalHeader.DataDirectories.First(e => e.Type == DataDirectoryType.BaseReloc).Size);
+                Assert.Equal(new byte[0xe], g.SectionHeaders.Last().Data.Skip(0x1ce).Take(0xe));   // no block read again
             });
         }
 

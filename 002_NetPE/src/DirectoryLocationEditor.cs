@@ -213,10 +213,13 @@ namespace NetPE
                     return;
             }
 
-            // A directory that no longer fits where the file has data is refused whole.
+            // A directory that no longer fits where the file has data is refused whole. One that
+            // is saved gives the entry its new size.
             try
             {
                 dd.Save(new VirtualWriter(file.SectionHeaders.GetVirtualStream()));
+                (n.Data as DataDirectoryEntry).Size = real;
+                panel.GetControlFromPosition(1, 2).Text = real.ToString("x8");
             }
             catch (IOException ex)
             {

@@ -16,6 +16,7 @@ namespace NetPE.Core
         private uint peOffset;
         private uint dataEnd;
         private byte[] overlay;
+        private uint overlayAt;
         private DOSHeader dos;
         private PEHeader pe = new PEHeader();
         private OptionalHeader opt;
@@ -96,6 +97,7 @@ namespace NetPE.Core
             }
             overlay = new byte[overlayEnd - dataEnd];
             Array.Copy(image, dataEnd, overlay, 0, overlay.Length);
+            overlayAt = dataEnd;
         }
 
         public PeFileType Type
@@ -124,9 +126,6 @@ namespace NetPE.Core
         }
 
         /// <summary>
-        /// The bytes as read; the headers part of the virtual space reads and writes them.
-        /// </summary>
-        /// <summary>
         /// The attribute certificate table, read from its file offset; null when the image has no
         /// certificate entry.
         /// </summary>
@@ -135,9 +134,39 @@ namespace NetPE.Core
             get { return certs; }
         }
 
+        /// <summary>
+        /// The file's bytes. The headers part of the virtual space reads and writes those of the
+        /// headers, which FlushHeaders and ReadHeaders keep one with the header objects.
+        /// </summary>
         internal byte[] Image
         {
             get { return image; }
+        }
+
+        /// <summary>
+        /// Writes the header objects into the headers part of the bytes.
+        /// </summary>
+        internal void FlushHeaders()
+        {
+            MemoryStream ms = new MemoryStream();
+            ms.Write(image, 0, (int)HeaderSize);
+            WriteHeaders(new BinaryWriter(ms));
+            Array.Copy(ms.GetBuffer(), image, HeaderSize);
+        }
+
+        /// <summary>
+        /// Reads the header objects back from the bytes, into the same objects.
+        /// </summary>
+        internal void ReadHeaders()
+        {
+            BinaryReader r = new BinaryReader(new MemoryStream(image));
+            dos.Read(r);
+            r.BaseStream.Position = peOffset;
+            pe.Read(r);
+            opt.Read(r);
+            r.BaseStream.Position = peOffset + 20 + pe.SizeOfOptionalHeader;
+            foreach (Section s in sects)
+                s.Read(r);
         }
 
         /// <summary>
@@ -191,6 +220,10 @@ namespace NetPE.Core
             ms.SetLength(end);
             ms.Position = end;
             w.Write(overlay);
+            // A COFF symbol table kept after the sections moves with the rest of what follows them.
+            if (pe.PointerToSymbolTable >= overlayAt)
+                pe.PointerToSymbolTable = pe.PointerToSymbolTable - overlayAt + end;
+            overlayAt = end;
             if (certs != null && (certsLoaded || certs.Count > 0))
             {
                 DataDirectoryEntry ce = opt.DataDirectories[DataDirectoryType.Certificate];
@@ -198,23 +231,27 @@ namespace NetPE.Core
                 ce.Size = certs.GetTotalSize();
                 certs.WriteTo(w);
             }
+            WriteHeaders(w);
+            File.WriteAllBytes(path, ms.ToArray());
+        }
 
+        private void WriteHeaders(BinaryWriter w)
+        {
             pe.NumberOfSections = (ushort)sects.Count;
             if (dos != null)
             {
-                ms.Position = 0;
+                w.BaseStream.Position = 0;
                 dos.Write(w);
-                ms.Position = peOffset - 4;
+                w.BaseStream.Position = peOffset - 4;
                 w.Write(0x4550u);
             }
-            ms.Position = peOffset;
+            w.BaseStream.Position = peOffset;
             pe.Write(w);
             if (opt != null)
                 opt.Write(w);
-            ms.Position = peOffset + 20 + pe.SizeOfOptionalHeader;
+            w.BaseStream.Position = peOffset + 20 + pe.SizeOfOptionalHeader;
             foreach (Section s in sects)
                 s.Write(w);
-            File.WriteAllBytes(path, ms.ToArray());
         }
     }
 }

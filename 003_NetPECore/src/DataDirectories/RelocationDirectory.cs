@@ -6,7 +6,8 @@ namespace NetPE.Core.DataDirectories
 {
     /// <summary>
     /// The base relocation blocks, one per 4 KiB page, written back one after another from the
-    /// directory's address.
+    /// directory's address; zeros fill the rest of what the entry covered, where a reader of the
+    /// section stops, so that no deleted block is read again.
     /// </summary>
     public class RelocationDirectory : ListDataDirectory<RelocationDirectory.RelocationBlock>
     {
@@ -53,6 +54,8 @@ namespace NetPE.Core.DataDirectories
                 foreach (RelocationEntry e in b.Entries)
                     w.Write((ushort)(((int)e.Type << 12) | (e.Offset & 0xfff)));
             }
+            if (GetDirectorySize() < Entry.Size)
+                w.Write(new byte[Entry.Size - GetDirectorySize()]);
         }
 
         public override uint GetDirectorySize()

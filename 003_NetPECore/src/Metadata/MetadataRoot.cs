@@ -103,10 +103,11 @@ namespace NetPE.Core.Metadata
             foreach (MetadataStream s in this)
             {
                 s.Commit();
+                uint size = (uint)(s.Length + 3) / 4 * 4;
                 w.Write(offset);
-                w.Write((uint)s.Length);
+                w.Write(size);
                 w.Write(Padded(s.Name));
-                offset += (uint)(s.Length + 3) / 4 * 4;
+                offset += size;
             }
             foreach (MetadataStream s in this)
             {

@@ -27,14 +27,17 @@ namespace NetPE.Core.Pe
             get { return (int)type < entries.Count ? entries[(int)type] : null; }
         }
 
+        /// <summary>
+        /// Reads the entries; one that was read before is read again into the same object.
+        /// </summary>
         internal void Read(BinaryReader r, uint count)
         {
             for (int i = 0; i < count; i++)
             {
-                DataDirectoryEntry e = new DataDirectoryEntry(file, (DataDirectoryType)i);
-                e.Address = (Rva)r.ReadUInt32();
-                e.Size = r.ReadUInt32();
-                entries.Add(e);
+                if (i == entries.Count)
+                    entries.Add(new DataDirectoryEntry(file, (DataDirectoryType)i));
+                entries[i].Address = (Rva)r.ReadUInt32();
+                entries[i].Size = r.ReadUInt32();
             }
         }
 
