@@ -28,6 +28,9 @@ namespace NetPE.Tests
                 "L_0000 ldstr [0x70000001]", "L_0005 call [0x0A000005]", "L_000A br.s L_0000", "L_000C ldc.i4.0",
                 "L_000D switch L_001E, L_001F, L_0022", "L_001E nop", "L_001F ceq", "L_0021 pop", "L_0022 nop", "L_0023 ret" }, lines);
             Assert.Equal(Hex(Body), Assembler.Assemble(insts));
+            // Two switches, the first with no targets.
+            insts = Disassembler.Disassemble(Hex("45 00 00 00 00 45 01 00 00 00 00 00 00 00 2A"));
+            Assert.Equal(new[] { "switch ", "switch L_000E", "ret " }, insts.Select(i => i.OpCode + " " + i.Operand).ToArray());
         }
 
         [Fact]

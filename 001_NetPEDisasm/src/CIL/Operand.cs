@@ -37,7 +37,7 @@ namespace NetPE.Disasm.CIL
                 {
                     s.Append(i.GetOffsetString()).Append(", ");
                 }
-                return s.ToString().Substring(0, s.Length - 2);
+                return s.ToString().Substring(0, Math.Max(s.Length - 2, 0));
             }
             if (val is float || val is double)
             {

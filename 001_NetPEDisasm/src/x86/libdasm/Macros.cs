@@ -39,7 +39,7 @@ namespace NetPE.Disasm.x86.libdasm
         /// </summary>
         public static bool IS_IOP_EDX(uint x)
         {
-            return (((x >> 1) & 1) == 1);
+            return (((x >> 2) & 1) == 1);
         }
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace NetPE.Disasm.x86.libdasm
         /// </summary>
         public static bool IS_IOP_EBX(uint x)
         {
-            return (((x >> 1) & 1) == 1);
+            return (((x >> 3) & 1) == 1);
         }
 
         /// <summary>
@@ -55,7 +55,7 @@ namespace NetPE.Disasm.x86.libdasm
         /// </summary>
         public static bool IS_IOP_EBP(uint x)
         {
-            return (((x >> 1) & 1) == 1);
+            return (((x >> 5) & 1) == 1);
         }
         
         /// <summary>
@@ -63,7 +63,7 @@ namespace NetPE.Disasm.x86.libdasm
         /// </summary>
         public static bool IS_IOP_ESI(uint x)
         {
-            return (((x >> 1) & 1) == 1);
+            return (((x >> 6) & 1) == 1);
         }
 
         /// <summary>
@@ -71,7 +71,7 @@ namespace NetPE.Disasm.x86.libdasm
         /// </summary>
         public static bool IS_IOP_EDI(uint x)
         {
-            return (((x >> 1) & 1) == 1);
+            return (((x >> 7) & 1) == 1);
         }
 
         /// <summary>
