@@ -83,14 +83,15 @@ namespace NetPE.Tests
                 });
 
                 // A heap index that points nowhere: TokenDialog says "Wrong Token" (from its index
-                // box and from its own read) and the editor goes on.
+                // box and from its own read), says on closing that nothing was saved, and the editor
+                // goes on.
                 ((StringToken)h[TableType.TypeRef].Rows[typeRefs][1]).Token.Index = 0xffffff;
                 Show(ed, TableType.TypeRef);
                 Assert.Equal("Wrong Token", ed.grid.Rows[typeRefs].Cells[1].Value);
                 string said = "";
                 Action<Form> ok = b => { said += b.GetType().Name + " "; b.DialogResult = DialogResult.OK; };
-                Ui.Modal(() => DoubleClick(ed, 1, typeRefs), ok, ok, Ui.Answer(DialogResult.Cancel));
-                Assert.Equal("MessageBoxForm MessageBoxForm ", said);
+                Ui.Modal(() => DoubleClick(ed, 1, typeRefs), ok, ok, Ui.Answer(DialogResult.Cancel), ok);
+                Assert.Equal("MessageBoxForm MessageBoxForm MessageBoxForm ", said);
                 ((StringToken)h[TableType.TypeRef].Rows[typeRefs][1]).Token.Index = 0;
 
                 Ui.Modal(() => Ui.Click(Ui.Select(m, Ui.Node(m.tree.Nodes, "CLRRuntimeHeader")), "Save"), Ui.Answer(DialogResult.Yes));

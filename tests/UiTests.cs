@@ -147,7 +147,13 @@ namespace NetPE.Tests
                 Ui.Raise(hex, "OnKeyPress", new KeyPressEventArgs('B'));
                 Ui.Modal(() => Ui.Menu(hex, "Find"), Ui.Type("zz"), Ui.Answer(DialogResult.OK), Ui.Type("6E 61 74 69 76 65 33 32"));
                 Assert.Equal(0x704, vs.Value);                           // "native32" at 7046
+                Ui.Raise(hex, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 70 + 9 * 20 + 2, 7, 0));
+                Ui.Raise(hex, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 70 + 6 * 20 + 2, 7, 0));
+                Ui.Raise(hex, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 70 + 6 * 20 + 2, 7, 0));
+                Ui.Menu(hex, "Copy");                                    // dragged backwards
+                Assert.Equal("6E 61 74 69 ", Clipboard.GetText());
                 Ui.Modal(() => Ui.Menu(hex, "Resize"), Ui.Type("c100"));
+                Assert.Equal(0xc100 / 16 + 8, vs.Maximum);
 
                 string dst = Files.Temp();
                 m.SaveFile(dst);
@@ -214,7 +220,9 @@ namespace NetPE.Tests
                 LoadAll(m, m.tree.Nodes[0]);
                 PeFile f = (PeFile)((BaseNode)m.tree.Nodes[0]).Data;
 
+                f.PEHeader.TimeDateStamp = new DateTime(2026, 12, 14, 18, 6, 11, DateTimeKind.Utc);
                 BaseEditor pe = Ui.Select(m, Ui.Node(m.tree.Nodes, "PE Header"));
+                Assert.Equal("14/12/2026 18:06:11", Ui.Find<DateTimePicker>(pe, x => true).Text);
                 Ui.Modal(() => Ui.Click(pe, "MachineType"), d =>
                 {
                     Ui.Find<ListBox>(d, l => true).SelectedItem = "Amd64";
@@ -273,6 +281,14 @@ namespace NetPE.Tests
                 TextBox major = Field(Ui.Select(m, Ui.Node(m.tree.Nodes, "CLR Directory")), "MajorRuntimeVersion");
                 Enter(major, "zz");
                 Assert.Equal("0002", major.Text);
+                TextBox entry = Ui.Find<TextBox>(major.Parent, t => t.Tag == null);     // the entry point
+                string token = entry.Text;
+                Enter(entry, "qq");
+                Assert.Equal(token, entry.Text);
+
+                PropertyEditor unnamed = new PropertyEditor();
+                unnamed.Object = new ExportDirectory.ExportEntry { Name = null };
+                Assert.Equal("", Field(unnamed, "Name").Text);
 
                 BaseNode md = Ui.Node(m.tree.Nodes, "Metadata");
                 MetadataRoot root = (MetadataRoot)md.Data;

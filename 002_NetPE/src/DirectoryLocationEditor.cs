@@ -42,8 +42,16 @@ namespace NetPE
 
         protected override void RefreshData()
         {
-            // Only the controls are cleared. RowStyles keeps growing by three on every refresh.
+            // Only the controls are cleared, and disposed. RowStyles keeps growing by three on every
+            // refresh.
+            Control[] old = new Control[panel.Controls.Count];
+            panel.Controls.CopyTo(old, 0);
             panel.Controls.Clear();
+            // A box that had the focus loses it as it is disposed, and must not write its text.
+            onevent = true;
+            foreach (Control c in old)
+                c.Dispose();
+            onevent = false;
 
             // Address and Size are read reflectively from VirtualLocation, so Object must be a
             // VirtualLocation for GetValue to work.

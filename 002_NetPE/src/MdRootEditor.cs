@@ -64,8 +64,12 @@ namespace NetPE
 
         protected override void RefreshData()
         {
+            // The previous refresh's property editor is disposed; the stream list is kept.
+            Control[] old = can.Panel1.Controls.Cast<Control>().Where(x => x != str).ToArray();
             can.Panel1.Controls.Clear();
             can.Panel2.Controls.Clear();
+            foreach (Control x in old)
+                x.Dispose();
 
             var c = new PropertyEditor();
             c.Object = Object;

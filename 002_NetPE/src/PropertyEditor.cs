@@ -79,9 +79,21 @@ namespace NetPE
 
             // actPanel is cleared and the table added back first, which keeps the property table
             // above the action buttons and drops the action buttons from the previous refresh.
+            // The controls that are dropped are disposed.
+            List<Control> old = new List<Control>();
+            foreach (Control c in actPanel.Controls)
+                if (c != panel) old.Add(c);
+            foreach (Control c in panel.Controls)
+                old.Add(c);
             actPanel.Controls.Clear();
             actPanel.Controls.Add(panel);
             panel.Controls.Clear();
+            // A box that had the focus loses it as it is disposed, and must not write its text
+            // into the new object.
+            onevent = true;
+            foreach (Control c in old)
+                c.Dispose();
+            onevent = false;
 
             var pros = Object.GetType().GetProperties();
             // Row 0 holds the header, so counting starts at 1. With five properties that pass the
@@ -170,9 +182,7 @@ namespace NetPE
                         stb.TextAlign = HorizontalAlignment.Center;
                         stb.Width = 200;
                         stb.Anchor = AnchorStyles.None;
-                        // A null string value throws here, because ToString is called on the
-                        // result of GetValue.
-                        stb.Text = pros[i].GetValue(Object, null).ToString();
+                        stb.Text = pros[i].GetValue(Object, null) as string;
                         stb.LostFocus += PropChanged;
                         stb.Tag = pros[i];
                         panel.Controls.Add(stb, 1, j);

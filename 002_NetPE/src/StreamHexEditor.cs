@@ -159,6 +159,7 @@ namespace NetPE
                             else
                                 e.Graphics.DrawString(".", Font, Brushes.White, new PointF(410 + i * 8, 5 + j * 15));
                         }
+                f.Dispose();
             }
         }
 
@@ -170,13 +171,13 @@ namespace NetPE
         {
             if (pt.X > 400)
             {
-                int col = (pt.X - 410) / 8;
+                int col = Math.Max(0, Math.Min(15, (pt.X - 410) / 8));
                 int line = (pt.Y - 5) / 15;
                 return vs.Value * 16 + line * 16 + col;
             }
             else if (pt.X > 65)
             {
-                int col = (pt.X - 70) / 20;
+                int col = Math.Max(0, Math.Min(15, (pt.X - 70) / 20));
                 int line = (pt.Y - 5) / 15;
                 return vs.Value * 16 + line * 16 + col;
             }
@@ -228,6 +229,13 @@ namespace NetPE
                 mouseDown = false;
                 if (ResolveIdx(e.Location) != -1)
                     selEnd = ResolveIdx(e.Location);
+                // A selection dragged backwards is stored start first.
+                if (selEnd < selStart)
+                {
+                    int first = selEnd;
+                    selEnd = selStart;
+                    selStart = first;
+                }
                 this.Refresh();
             }
         }

@@ -174,8 +174,7 @@ namespace NetPE.Dialogs
 			}
 		}
 		/// <summary>
-		/// All failures are swallowed, so closing never fails, but a bad edit is lost without any
-		/// message.
+		/// A failure is shown as a message, and the dialog still closes.
 		/// </summary>
 		private void TokenDialog_FormClosing(object sender, Windows.FormClosingEventArgs e)
 		{
@@ -213,9 +212,9 @@ namespace NetPE.Dialogs
 						break;
 				}
 			}
-			catch
+			catch (Exception ex)
 			{
-
+				Windows.MessageBox.Show("The value was not saved: " + ex.Message);
 			}
 		}
 		private Windows.NumericUpDown numericUpDown1;

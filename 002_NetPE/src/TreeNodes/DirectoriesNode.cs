@@ -151,7 +151,9 @@ namespace NetPE.TreeNodes
             var p = sender as PropertyEditor;
             var ent = p.Object as Core.DataDirectories.CertificateDirectory.CertificateEntry;
             var cert = ent.LoadCertificate();
-            new PropertyDialog(cert).ShowDialog();
+            var dlg = new PropertyDialog(cert);
+            dlg.ShowDialog();
+            dlg.Dispose();
             byte[] n;
             // The certificate is saved back into the entry after the dialog closes, whether or not
             // anything changed.
