@@ -21,7 +21,7 @@ namespace NetPE.Disasm.x86
                 op3 = new Operand(coll, this, inst.op3);
         }
 
-        public libdasm.INSTRUCTION InsturctionInternal
+        public libdasm.INSTRUCTION InstructionInternal
         {
             get { return inst; }
         }

@@ -17,7 +17,7 @@ namespace NetPE.Disasm.x86
         {
             // Formats in Intel syntax. It passes the instruction's offset within the collection as
             // its address, so relative operands show absolute targets.
-            return libdasm.libdasm.get_operand_string(inst.InsturctionInternal, op, libdasm.Format.FORMAT_INTEL, coll.ComputeOffset(inst));
+            return libdasm.libdasm.get_operand_string(inst.InstructionInternal, op, libdasm.Format.FORMAT_INTEL, coll.ComputeOffset(inst));
         }
     }
 }
