@@ -10,10 +10,10 @@ namespace NetPE.TreeNodes
         {
             this.b = b;
             Text = txt;
-            ImageIndex = SelectedImageIndex = 1;
+            ImageIndex = SelectedImageIndex = NodeType.Header;
         }
 
-        #region IPeTreeNode Members
+        #region BaseNode Members
 
         public override object Data
         {

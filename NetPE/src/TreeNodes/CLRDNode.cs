@@ -12,7 +12,7 @@ namespace NetPE.TreeNodes
             // below then fail.
             this.hdr = hdr as CLRDirectory;
             Text = "CLR Directory";
-            ImageIndex = SelectedImageIndex = 2;
+            ImageIndex = SelectedImageIndex = NodeType.Directory;
             // The children appear in the tree in the order they are added here.
             Nodes.Add(new CLRDatsNode(this.hdr.Datas));
             Nodes.Add(new MdRootNode(this.hdr.Metadata));
@@ -24,7 +24,7 @@ namespace NetPE.TreeNodes
         }
 
 
-        #region IPeTreeNode Members
+        #region BaseNode Members
 
         public override object Data
         {

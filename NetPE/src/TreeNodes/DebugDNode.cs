@@ -12,7 +12,7 @@ namespace NetPE.TreeNodes
         {
             this.hdr = hdr;
             Text = "Debug Directory";
-            ImageIndex = SelectedImageIndex = 2;
+            ImageIndex = SelectedImageIndex = NodeType.Directory;
         }
         public override object Data
         {

@@ -10,8 +10,7 @@ namespace NetPE.TreeNodes
         {
             this.hdr = hdr;
             Text = "Export Directory";
-            // Image index 2 is the one the other directory nodes use.
-            ImageIndex = SelectedImageIndex = 2;
+            ImageIndex = SelectedImageIndex = NodeType.Directory;
         }
 
         public override object Data

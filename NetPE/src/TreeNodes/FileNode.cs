@@ -21,10 +21,10 @@ namespace NetPE.TreeNodes
             // The virtual-space node is added for every file type, after the section node.
             Nodes.Add(new VirtualSpaceNode(f.SectionHeaders.GetVirtualStream()));
             Text = "File";
-            ImageIndex = SelectedImageIndex = 0;
+            ImageIndex = SelectedImageIndex = NodeType.File;
         }
 
-        #region IPeTreeNode Members
+        #region BaseNode Members
 
         public override object Data
         {

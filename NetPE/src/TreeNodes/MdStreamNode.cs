@@ -16,7 +16,7 @@ namespace NetPE.TreeNodes
         {
             this.dat = dat;
             Text = dat.Name;
-            ImageIndex = SelectedImageIndex = 3;
+            ImageIndex = SelectedImageIndex = NodeType.Stream;
 
             // If tbls heap
             if (dat.Type == MetadataStreamType.Tables)

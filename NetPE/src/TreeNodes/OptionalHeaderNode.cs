@@ -16,7 +16,7 @@ namespace NetPE.TreeNodes
             Nodes.Add(new StandardFieldsHeaderNode(hdr.StandardFields));
             Nodes.Add(new WindowsSpecificFieldsHeaderNode(hdr.WindowsSpecificFields));
             Text = "Optional Header";
-            ImageIndex = SelectedImageIndex = 1;
+            ImageIndex = SelectedImageIndex = NodeType.Header;
         }
 
         public override object Data

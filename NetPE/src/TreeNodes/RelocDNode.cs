@@ -17,7 +17,7 @@ namespace NetPE.TreeNodes
 		{			
 			this.hdr =hdr;
 			Text = "Relocation Directory";
-			ImageIndex = SelectedImageIndex = 2;
+			ImageIndex = SelectedImageIndex = NodeType.Directory;
 		}
 		public override object Data
 		{
@@ -29,9 +29,9 @@ namespace NetPE.TreeNodes
 		public override BaseEditor GetEditorControl()
 		{
 			// Each block is listed by its PageRva property.
-			CollectionEditor<RelocationDirectory.RelocationBlock> eed = new CollectionEditor<RelocationDirectory.RelocationBlock>();
-			eed.PropertyName = "PageRva";
-			return eed;
+			CollectionEditor<RelocationDirectory.RelocationBlock> ed = new CollectionEditor<RelocationDirectory.RelocationBlock>();
+			ed.PropertyName = "PageRva";
+			return ed;
 		}
 	}
 }

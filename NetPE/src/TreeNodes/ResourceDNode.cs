@@ -13,7 +13,7 @@ namespace NetPE.TreeNodes
         {
             this.hdr = hdr;
             Text = "Resource Directory";
-            ImageIndex = SelectedImageIndex = 2;
+            ImageIndex = SelectedImageIndex = NodeType.Directory;
         }
 
         public override object Data

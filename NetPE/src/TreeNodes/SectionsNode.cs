@@ -9,14 +9,11 @@ namespace NetPE.TreeNodes
 	{
 		private NetPE.Core.Pe.SectionHeaders hdr;
 
-		/// <summary>
-		/// Image index 1 picks the section icon from the tree's image list.
-		/// </summary>
 		public SectionsNode(SectionHeaders hdr):base(hdr)
 		{			
 			this.hdr =hdr;
 			Text = "Sections";
-			ImageIndex = SelectedImageIndex = 1;
+			ImageIndex = SelectedImageIndex = NodeType.Header;
 		}
 		public override object Data
 		{

@@ -13,7 +13,7 @@ namespace NetPE.TreeNodes
         {
             this.hdr = hdr;
             Text = "Standard Fields Header";
-            ImageIndex = SelectedImageIndex = 1;
+            ImageIndex = SelectedImageIndex = NodeType.Header;
         }
 
         public override object Data

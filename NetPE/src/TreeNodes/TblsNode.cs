@@ -13,7 +13,7 @@ namespace NetPE.TreeNodes
         {
             this.h = h;
             Text = "Tables";
-            ImageIndex = SelectedImageIndex = 2;
+            ImageIndex = SelectedImageIndex = NodeType.Directory;
         }
 
         public override object Data

@@ -9,14 +9,11 @@ namespace NetPE.TreeNodes
     {
         private NetPE.Core.Pe.VirtualStream str;
 
-        /// <summary>
-        /// Image index 3 marks the virtual-memory entry in the tree's image list.
-        /// </summary>
         public VirtualSpaceNode(VirtualStream str) : base(str)
         {
             this.str = str;
             Text = "Virtual Space";
-			ImageIndex = SelectedImageIndex = 3;
+			ImageIndex = SelectedImageIndex = NodeType.Stream;
 		}
 		public override object Data
 		{

@@ -14,7 +14,7 @@ namespace NetPE.TreeNodes
         {
             this.hdr = hdr;
             Text = "Windows Specific Fields Header";
-            ImageIndex = SelectedImageIndex = 1;
+            ImageIndex = SelectedImageIndex = NodeType.Header;
         }
 
         public override object Data
