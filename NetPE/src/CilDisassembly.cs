@@ -21,7 +21,7 @@ namespace NetPE
         private System.Windows.Forms.ListView listView2;
         private System.Windows.Forms.ColumnHeader _try;
         /// <summary>
-        /// Release dell risorse in uso.
+        /// Pulire le risorse in uso.
         /// </summary>
         /// <param name="disposing">ossia true se le risorse gestite devono essere eliminate; false in caso contrario.</param>
         protected override void Dispose(bool disposing)

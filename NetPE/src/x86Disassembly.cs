@@ -22,7 +22,7 @@ namespace NetPE
         private System.Windows.Forms.ColumnHeader opd3;
         private System.Windows.Forms.ColumnHeader adr;
         /// <summary>
-        /// Release dell risorse in uso.
+        /// Pulire le risorse in uso.
         /// </summary>
         /// <param name="disposing">ossia true se le risorse gestite devono essere eliminate; false in caso contrario.</param>
         protected override void Dispose(bool disposing)

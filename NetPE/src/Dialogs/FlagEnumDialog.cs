@@ -10,7 +10,7 @@ namespace NetPE.Dialogs
         private System.Windows.Forms.CheckedListBox checkedListBox1;
         private System.Windows.Forms.Button button1;
         /// <summary>
-        /// Release dell risorse in uso.
+        /// Pulire le risorse in uso.
         /// </summary>
         /// <param name="disposing">ossia true se le risorse gestite devono essere eliminate; false in caso contrario.</param>
         protected override void Dispose(bool disposing)
