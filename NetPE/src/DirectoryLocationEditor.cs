@@ -265,7 +265,7 @@ namespace NetPE
                 try
                 {
                     (n.Data as DataDirectoryEntry).Reload();
-                    dd = ((VirtualLocation) (n.Data as DataDirectoryEntry)).GetComponent() as DataDirectory;
+                    dd = (n.Data as DataDirectoryEntry).GetComponent() as DataDirectory;
                     dd.Load(new VirtualReader(file.SectionHeaders.GetVirtualStream()));
                 }
                 catch (NotSupportedException)

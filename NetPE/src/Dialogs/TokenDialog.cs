@@ -112,13 +112,13 @@ namespace NetPE.Dialogs
 			// through reflection.
 			MetadataTokenProvider provider = row[col.Index] as MetadataTokenProvider;
 			Type t = provider.Container.GetType();
-			numericUpDown1.Value = (row[col.Index] as MetadataTokenProvider).Token.Index;
+			numericUpDown1.Value = provider.Token.Index;
 			try
 			{
 				byte[] data = null;
 				// GUIDs are shown as their 16 raw bytes, US strings as UTF-16 and #Strings entries
 				// as UTF-8. The close handler must decode each kind with the same encoding.
-				switch ((col.Type as Type).FullName)
+				switch (col.Type.FullName)
 				{
 					case "NetPE.Core.Metadata.GUIDToken":
 						data = (((Guid)t.GetMethod("GetValue").Invoke(provider.Container, new object[] { provider })).ToByteArray());
@@ -151,7 +151,7 @@ namespace NetPE.Dialogs
 			try
 			{
 				byte[] data = null;
-				switch ((col.Type as Type).FullName)
+				switch (col.Type.FullName)
 				{
 					case "NetPE.Core.Metadata.GUIDToken":
 						data = (((Guid)t.GetMethod("GetValue").Invoke(provider.Container, new object[] { provider })).ToByteArray());
@@ -180,7 +180,7 @@ namespace NetPE.Dialogs
 		{
 			try
 			{
-				switch ((col.Type as Type).FullName)
+				switch (col.Type.FullName)
 				{
 					case "NetPE.Core.Metadata.GUIDToken":
 						GUIDToken gtkn = row[col.Index] as GUIDToken;
